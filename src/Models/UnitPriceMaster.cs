@@ -1,0 +1,14 @@
+namespace EstimationHelper.Models;
+
+public class UnitPriceMaster : IMasterSortable
+{
+    public long Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Unit { get; set; } = string.Empty;
+    public decimal UnitPrice { get; set; }
+    public string Remarks { get; set; } = string.Empty;
+
+    // IMasterSortable: 並び順。
+    public int SortOrder { get; set; }
+}
