@@ -129,15 +129,15 @@ public sealed class EstimateCoverForm : Form
             layout.Controls.Add(c);
         }
 
-        AddRow("", _txtEstimateId);
-        AddRow("", _txtName);
-        AddRow("", _cboCustomer);
-        AddRow("", _txtLocation);
-        AddRow("", _dtpIssue);
-        AddRow("", _dtpSubmit);
-        AddRow("", _dtpDelivery);
-        AddRow("", _dtpBilling);
-        AddRow("", _numTax);
+        AddRow("見積ID:", _txtEstimateId);
+        AddRow("件名:", _txtName);
+        AddRow("宛先:", _cboCustomer);
+        AddRow("工事場所:", _txtLocation);
+        AddRow("発行日:", _dtpIssue);
+        AddRow("提出日:", _dtpSubmit);
+        AddRow("納期:", _dtpDelivery);
+        AddRow("請求日:", _dtpBilling);
+        AddRow("消費税率(%):", _numTax);
         AddRow("見積有効期限:", BuildValidityRow(), 34);
 
         foreach (var tb in new[] { _txtEstimateId, _txtName, _txtLocation })

@@ -10,26 +10,24 @@ namespace EstimationHelper;
 public partial class MainForm : KryptonForm
 {
     /// <summary>指定列の次（forward が false なら前）の表示列を返す。</summary>
+    /// <remarks>Mono の GetNextColumn / GetLastColumn は除外条件 None で列を返さないため、表示順の並びから探す。</remarks>
     private DataGridViewColumn? GetAdjacentVisibleColumn(DataGridViewColumn col, bool forward)
     {
-        if (forward)
-        {
-            return _grid.Columns.GetNextColumn(col, DataGridViewElementStates.Visible, DataGridViewElementStates.None);
-        }
-
-        return _grid.Columns.GetPreviousColumn(col, DataGridViewElementStates.Visible, DataGridViewElementStates.None);
+        var visible = VisibleColumnsInOrder();
+        int i = visible.IndexOf(col) + (forward ? 1 : -1);
+        return i >= 0 && i < visible.Count ? visible[i] : null;
     }
 
     /// <summary>先頭（fromEnd が true なら末尾）の表示列を返す。</summary>
     private DataGridViewColumn? GetEdgeVisibleColumn(bool fromEnd)
     {
-        if (!fromEnd)
-        {
-            return _grid.Columns.GetFirstColumn(DataGridViewElementStates.Visible);
-        }
-
-        return _grid.Columns.GetLastColumn(DataGridViewElementStates.Visible, DataGridViewElementStates.None);
+        var visible = VisibleColumnsInOrder();
+        if (visible.Count == 0) return null;
+        return fromEnd ? visible[visible.Count - 1] : visible[0];
     }
+
+    private List<DataGridViewColumn> VisibleColumnsInOrder() =>
+        _grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
 
     /// <summary>選択中のノードを保ったまま、ツリーを再描画する。</summary>
     private void RefreshTree()

@@ -225,7 +225,7 @@ public partial class MainForm
                 Collect(child.Id);
         }
         foreach (var n in toDelete) Collect(n.Id);
-        return _allNodes.Count(n => n.LinkedSourceId != null && removed.Contains(n.LinkedSourceId.Value) && !removed.Contains(n.Id));
+        return _allNodes.Count(n => n.LinkSourceId != null && removed.Contains(n.LinkSourceId.Value) && !removed.Contains(n.Id));
     }
 
     /// <summary>リンク操作 (リンク元としてコピー / リンク先として貼り付け / リンクの設定 / 解除 / ツリー編集 / 一覧)。<br/>

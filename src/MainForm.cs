@@ -81,7 +81,12 @@ namespace EstimationHelper
                 return;
             }
 
-            var rows = CsvReader.ReadClipboardTable(raw);
+            InsertPastedRows(parent, CsvReader.ReadClipboardTable(raw), "Excel から貼り付け");
+        }
+
+        /// <summary>表の行を貼り付けフォームで確かめ、parent の子として追加する(クリップボード・CSV・Excel 取込で共用)</summary>
+        private void InsertPastedRows(EstimateNode parent, List<List<string>> rows, string source)
+        {
             if (rows.Count == 0)
             {
                 CenteredMessage.Show("貼り付けられる行がありませんでした。", "貼り付け不可",
@@ -123,7 +128,7 @@ namespace EstimationHelper
 
                 ArrangeInsertedRows(parent.Id, newIds, selected);
 
-                _statusLabel.Text = $"Excel から貼り付け: {newIds.Count} 行";
+                _statusLabel.Text = $"{source}: {newIds.Count} 行";
                 ReloadTree(_selectedNodeId);
                 if (newIds.Count > 0)
                 {

@@ -5,7 +5,9 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using EstimationHelper.Data;
+using EstimationHelper.Licensing;
 using EstimationHelper.Models;
 
 namespace EstimationHelper {
@@ -269,10 +271,10 @@ namespace EstimationHelper {
             }
         }
 
-        private List<Customer> EditCustomerMaster(IWin32Window? owner) {
+        internal static List<Customer> EditCustomerMaster(IWin32Window? owner) {
             if (!LockService.TryAcquire("master", out var info)) {
                 CenteredMessage.Show($"マスタは他の人が編集中のため開けません。\n\n使用者: {info!.Describe()}\n\n相手がマスタ管理を閉じると開けるようになります。", "使用中", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return _custRepo.GetAll();
+                return new CustomerRepository().GetAll();
             }
             try {
                 using var dlg = new MasterForm();
@@ -280,7 +282,7 @@ namespace EstimationHelper {
             } finally {
                 LockService.Release("master");
             }
-            return _custRepo.GetAll();
+            return new CustomerRepository().GetAll();
         }
 
         private void DeleteEstimate() {
@@ -288,6 +290,26 @@ namespace EstimationHelper {
             if (MessageBox.Show($"見積「{row.Name}」と配下すべて（工種/種別/細目/明細）を削除します。\nこの操作は取り消せません。よろしいですか？", "削除確認", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
             try { _repo.Delete(row.Id); Reload(); }
             catch (Exception ex) { MessageBox.Show($"削除失敗: {ex.Message}", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        }
+    }
+
+    /// <summary>アプリの入口。</summary>
+    internal static class Program {
+        [STAThread]
+        private static void Main(string[] args) {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            LicenseService.Initialize(args);
+            Database.Open(Database.DefaultPath);
+            SampleEstimateSeeder.ImportIfEmpty();
+            using var heartbeat = new Timer { Interval = 60_000 };
+            heartbeat.Tick += (_, _) => LockService.Heartbeat();
+            heartbeat.Start();
+            try {
+                Application.Run(new MainForm());
+            } finally {
+                LockService.ReleaseAll();
+            }
         }
     }
 }

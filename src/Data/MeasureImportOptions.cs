@@ -45,12 +45,15 @@ public sealed class MeasureImportOptions
         && !PasteQuantity && !PastePrice && !PasteMemo;
 
     /// <summary>見積材料名へ書く文字列（JoinCategory で分類を付ける）。</summary>
-    public string ComposeName(MeasureRow r)
+    public string ComposeName(MeasureRow r) => ComposeName(JoinCategory, r.Category, r.Name);
+
+    /// <summary>名称に分類を <paramref name="join"/> の方法で付ける（マスタからの追加と共通）。</summary>
+    public static string ComposeName(CategoryJoin join, string? category, string? name)
     {
-        string name = r.Name ?? string.Empty;
-        string cat  = (r.Category ?? string.Empty).Trim();
-        if (JoinCategory == CategoryJoin.None || cat.Length == 0) return name;
-        return JoinCategory == CategoryJoin.NewLine ? cat + "\n" + name : cat + " " + name;
+        name ??= string.Empty;
+        string cat  = (category ?? string.Empty).Trim();
+        if (join == CategoryJoin.None || cat.Length == 0) return name;
+        return join == CategoryJoin.NewLine ? cat + "\n" + name : cat + " " + name;
     }
 
     /// <summary>選ばれた列を節点へ書く（選ばれていない列は数量・単価を 0、規格・単位・摘要などを空にする）。</summary>

@@ -100,8 +100,7 @@ public static class LicenseKey
 
     private static ulong Mac(int serial)
     {
-        Span<byte> hash = stackalloc byte[32];
-        HMACSHA256.HashData(Secret, Encoding.ASCII.GetBytes($"{Prefix}:{serial}"), hash);
+        byte[] hash = new HMACSHA256(Secret).ComputeHash(Encoding.ASCII.GetBytes($"{Prefix}:{serial}"));
         ulong mac = 0;
         for (int i = 0; i < 5; i++) mac = (mac << 8) | hash[i]; // 先頭 40 ビット
         return mac;

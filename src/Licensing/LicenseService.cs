@@ -4,15 +4,6 @@ using EstimationHelper.Forms;
 
 namespace EstimationHelper.Licensing;
 
-/// <summary>アプリの使用形態。</summary>
-public enum LicenseEdition
-{
-    /// <summary>試用版 (印刷などの一部機能に制限あり)。</summary>
-    Trial,
-    /// <summary>製品版。</summary>
-    Full,
-}
-
 /// <summary>
 /// 試用版 / 製品版の判定。
 /// </summary>

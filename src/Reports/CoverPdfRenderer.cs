@@ -4,6 +4,7 @@ using EstimationHelper.Models;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using Color = QuestPDF.Infrastructure.Color;
 
 namespace EstimationHelper.Reports;
 

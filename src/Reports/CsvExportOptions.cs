@@ -24,8 +24,8 @@ public sealed class CsvExportOptions
     public static CsvExportOptions Load()
         => new()
         {
-            Layout = AppSettings.GetString(KeyLayout) == "0" ? CsvLayout.Grouped : CsvLayout.LeafOnly,
-            Encoding = AppSettings.GetString(KeyEncoding) == "1" ? CsvTextEncoding.Utf8Bom : CsvTextEncoding.Utf16,
+            Layout = AppSettings.GetString(KeyLayout) == "0" ? CsvLayout.AllRows : CsvLayout.LeafOnly,
+            Encoding = AppSettings.GetString(KeyEncoding) == "1" ? CsvTextEncoding.Utf8Bom : CsvTextEncoding.ShiftJis,
             IncludeExecution = AppSettings.GetString(KeyExecution) == "1",
             IncludeSubtotalRows = AppSettings.GetString(KeySubtotal) != "0",
             IncludeHeaderRow = AppSettings.GetString(KeyHeader) != "0",

@@ -1,0 +1,139 @@
+using EstimationHelper.Licensing;
+using EstimationHelper.Reports;
+using PdfSharp.Pdf.IO;
+using QuestPDF.Fluent;
+
+namespace EstimationHelper.Tests;
+
+/// <summary>見積書・実行予算書の帳票データと PDF。</summary>
+public class ReportTests
+{
+    /// <summary>
+    /// テスト工事
+    ///   仮設工事 ─ 足場 ─ 足場材 100m2×1,200 / 養生 1式 50,000
+    ///           └ 清掃 1式 30,000
+    ///   基礎工事 ─ 根切り 20m3×3,000 / 小計 / 諸経費 10%
+    /// </summary>
+    private static long Seed(NodeRepository repo)
+    {
+        var sort = 0;
+        long add(long? parent, int level, string name, decimal qty = 0, string unit = "", decimal price = 0, bool hier = false, bool subtotal = false, bool expense = false)
+            => repo.Insert(new EstimateNode
+            {
+                ParentId = parent, Level = level, SortOrder = ++sort, Name = name, Quantity = qty, Unit = unit, EstimateUnitPrice = price,
+                ActualQuantity = qty, ActualUnit = unit, ActualUnitPrice = price * 0.8m, IsHierarchy = hier, IsSubtotal = subtotal, IsExpense = expense,
+                TaxRate = 10m, ConditionsText = level == 1 ? "支払条件: 月末締め翌月末払い" : null,
+            });
+
+        var root = add(null, 1, "テスト工事", hier: true);
+        var temp = add(root, 2, "仮設工事", 1, "式", hier: true);
+        var scaffold = add(temp, 3, "足場", 1, "式", hier: true);
+        add(scaffold, 4, "足場材", 100, "m2", 1200);
+        add(scaffold, 4, "養生", 1, "式", 50000);
+        add(temp, 3, "清掃", 1, "式", 30000);
+        var basis = add(root, 2, "基礎工事", 1, "式", hier: true);
+        add(basis, 3, "根切り", 20, "m3", 3000);
+        add(basis, 3, "", subtotal: true);
+        add(basis, 3, "諸経費", 10, "%", expense: true);
+        return root;
+    }
+
+    private static void SavePageSettings(long root, Action<PageSettings> edit)
+    {
+        var repo = new PageSettingsRepository();
+        var ps = repo.GetOrDefault(root);
+        edit(ps);
+        repo.Save(ps);
+    }
+
+    [Fact]
+    public void Build_SummaryAndDetails_MatchTheRows()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Seed(repo);
+        SavePageSettings(root, ps => { ps.SectionSubtotalInsertName = true; ps.NumFmtL2 = NumberingFormat.DigitParens; });
+
+        var data = EstimateReportBuilder.Build(repo, root);
+
+        var summary = data.Sections[0];
+        Assert.True(summary.IsSummary);
+        Assert.Equal("総括表", summary.Title);
+        Assert.Equal(new[] { ("Ａ", "仮設工事", 200000m), ("Ｂ", "基礎工事", 66000m) }, summary.Rows.Select(r => (r.Number, r.Name, r.Amount)));
+        Assert.Equal(("合計", 266000m), (summary.SubtotalLabel, summary.Subtotal));
+        Assert.Equal((266000m, 26600m, 292600m), (data.TotalAmount, data.TaxAmount, data.GrandTotal));
+        Assert.Equal(212800m, data.ActualTotalAmount);
+
+        var basis = data.Sections.Single(s => s.ParentName == "基礎工事");
+        Assert.Equal((2, "Ｂ", "テスト工事 > 基礎工事"), (basis.DbLevel, basis.ParentNumber, basis.Breadcrumb));
+        Assert.Equal("Ｂ 基礎工事 内訳", basis.Title);
+        var rows = basis.Rows;
+        Assert.Equal(new[] { "(1)", "", "(2)" }, rows.Select(r => r.Number));
+        Assert.Equal((20m, "m3", 3000m, 60000m), (rows[0].Quantity, rows[0].Unit, rows[0].UnitPrice, rows[0].Amount));
+        Assert.Equal((true, "小計", 60000m), (rows[1].IsSubtotal, rows[1].Name, rows[1].Amount));
+        Assert.Equal((10m, "%", 60000m, 6000m), (rows[2].Quantity, rows[2].Unit, rows[2].UnitPrice, rows[2].Amount));
+        Assert.Equal(("基礎工事 小計", 66000m), (basis.SubtotalLabel, basis.Subtotal));
+        Assert.Equal(52800m, basis.ActualSubtotal);
+        Assert.Equal("発行日より30日間", data.ValidityText);
+    }
+
+    [Fact]
+    public void Trial_StopsAtLevel2_AndMaxPrintLevelStopsEarlier()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Seed(repo);
+        LicenseService.Initialize(Array.Empty<string>()); // ライセンスキーが無いので無料版
+        Assert.True(LicenseService.IsTrial);
+
+        var data = EstimateReportBuilder.Build(repo, root);
+        Assert.Equal(new[] { "テスト工事", "仮設工事", "基礎工事" }, data.Sections.Select(s => s.ParentName));
+        Assert.DoesNotContain(data.Sections, s => s.DbLevel > LicenseService.TrialMaxPrintLevel);
+
+        SavePageSettings(root, ps => ps.MaxPrintLevel = 1);
+        Assert.Single(EstimateReportBuilder.Build(repo, root).Sections);
+    }
+
+    [Fact]
+    public void CoverLayout_IsReadFromSettings_AndBrokenJsonFallsBackToDefault()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Seed(repo);
+        var layout = CoverLayout.CreateDefault();
+        layout.Find(CoverLayout.Keys.Title)!.Label = "御 見 積 書";
+        AppSettings.SetString(EstimateReportBuilder.CoverLayoutKey, System.Text.Json.JsonSerializer.Serialize(layout));
+        Assert.Equal("御 見 積 書", EstimateReportBuilder.Build(repo, root).CoverLayout.Find(CoverLayout.Keys.Title)!.Label);
+
+        AppSettings.SetString(EstimateReportBuilder.CoverLayoutKey, "{壊れた");
+        Assert.Equal(CoverLayout.CreateDefault().Find(CoverLayout.Keys.Title)!.Label, EstimateReportBuilder.Build(repo, root).CoverLayout.Find(CoverLayout.Keys.Title)!.Label);
+    }
+
+    [Fact]
+    public void Pdf_PageCountsMatchTheFile_AndBookmarksAreAdded()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Seed(repo);
+        SavePageSettings(root, ps => ps.RowsPerPage = 2);
+        var data = EstimateReportBuilder.Build(repo, root);
+
+        var counts = EstimatePdfDocument.SectionPageCounts(data);
+        Assert.Equal(data.Sections.Select(s => Math.Max(1, (s.Rows.Count + 1) / 2)), counts);
+        Assert.Contains(counts, c => c > 1);
+
+        var path = Path.Combine(db.Folder, "estimate.pdf");
+        new EstimatePdfDocument(data).GeneratePdf(path);
+        using (var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+            Assert.Equal(2 + counts.Sum(), pdf.PageCount); // 表紙・条件書・区分
+
+        Assert.True(PdfBookmarkWriter.TryAddBookmarks(path, data));
+        using (var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+            Assert.Equal(new[] { "表紙", "見積条件書", "総括表" }, pdf.Outlines.Select(o => o.Title));
+
+        var budget = Path.Combine(db.Folder, "budget.pdf");
+        new BudgetPdfDocument(data).GeneratePdf(budget);
+        using (var pdf = PdfReader.Open(budget, PdfDocumentOpenMode.Import))
+            Assert.Equal(BudgetPdfDocument.SectionPageCounts(data).Sum(), pdf.PageCount);
+    }
+}

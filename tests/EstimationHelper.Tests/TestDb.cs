@@ -1,0 +1,25 @@
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EstimationHelper.Tests;
+
+/// <summary>
+/// テストの間だけ、一時フォルダの新しいデータファイルを「いまのファイル」にする。
+/// 終わったら元のファイルに戻し、一時フォルダごと消す。
+/// </summary>
+public sealed class TestDb : IDisposable
+{
+    private readonly string _previous = Database.CurrentPath;
+
+    /// <summary>このテスト用の一時フォルダ（データファイルと、テストが作るファイルを置く）。</summary>
+    public string Folder { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"eh_test_{Guid.NewGuid():N}");
+
+    public string Path => System.IO.Path.Combine(Folder, "estimation.db");
+
+    public TestDb() => Database.Open(Path);
+
+    public void Dispose()
+    {
+        Database.Open(_previous);
+        Directory.Delete(Folder, recursive: true);
+    }
+}

@@ -1,0 +1,84 @@
+namespace EstimationHelper.Tests;
+
+public class ToolsTests
+{
+    private readonly NodeRepository _repo = new();
+
+    private EstimateNode Add(EstimateNode? parent, string name, decimal price = 0, decimal aprice = 0, bool hier = false,
+        bool subtotal = false, string spec = "", string unit = "")
+    {
+        var n = new EstimateNode
+        {
+            ParentId = parent?.Id, Level = (parent?.Level ?? 0) + 1, Name = name, Quantity = 1, EstimateUnitPrice = price,
+            ActualQuantity = 1, ActualUnitPrice = aprice, IsHierarchy = hier, IsSubtotal = subtotal, Specification = spec, Unit = unit,
+        };
+        _repo.Insert(n);
+        return n;
+    }
+
+    private List<EstimateNode> Under(EstimateNode root) => _repo.GetSubtreeOf(root.Id).Where(n => n.Id != root.Id).ToList();
+
+    private Dictionary<string, EstimateNode> Saved(EstimateNode root) => _repo.GetSubtreeOf(root.Id).ToDictionary(n => n.Name);
+
+    [Fact]
+    public void MultiplyPrices_RoundsAndLeavesLinkedPriceToItsSource()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var a = Add(root, "工種", hier: true);
+        var src = Add(a, "クロス", 1001, 700);
+        var dst = Add(a, "クロス2", 1001, 500);
+        Add(a, "小計", 100, 100, subtotal: true);
+        _repo.SetLink(dst.Id, src.Id, LinkFields.EstimateUnitPrice);
+
+        // リンク先を先に処理しても、リンク元の新しい単価が古い値で上書きされない
+        var rows = Under(root).OrderByDescending(n => n.Id).ToList();
+        int count = BulkEditService.MultiplyPrices(_repo, rows, 1.05m, true, true, RoundMode.Floor);
+
+        var after = Saved(root);
+        Assert.Equal(2, count);
+        Assert.Equal(1051m, after["クロス"].EstimateUnitPrice);     // 1051.05 切り捨て
+        Assert.Equal(735m, after["クロス"].ActualUnitPrice);
+        Assert.Equal(1051m, after["クロス2"].EstimateUnitPrice);    // リンク元から
+        Assert.Equal(525m, after["クロス2"].ActualUnitPrice);
+        Assert.Equal(100m, after["小計"].EstimateUnitPrice);        // 小計行は対象外
+    }
+
+    [Fact]
+    public void MultiplyPrices_OnlyChosenColumn_AndCeiling()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        Add(root, "塗装", 333, 200);
+        Add(root, "ゼロ", 0, 0);
+
+        int count = BulkEditService.MultiplyPrices(_repo, Under(root), 1.1m, true, false, RoundMode.Ceiling);
+
+        var after = Saved(root);
+        Assert.Equal(1, count);                                  // 0 円の行は変わらない
+        Assert.Equal(367m, after["塗装"].EstimateUnitPrice);      // 366.3 切り上げ
+        Assert.Equal(200m, after["塗装"].ActualUnitPrice);
+    }
+
+    [Fact]
+    public void ConvertText_CountsChangedRows_AndSkipsLinkedColumn()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var src = Add(root, "ＡＢＣ", spec: "ｔｙｐｅ １", unit: "ｍ");
+        var dst = Add(root, "ＸＹＺ", spec: "ｔｙｐｅ ２");
+        Add(root, "abc", spec: "plain");
+        _repo.SetLink(dst.Id, src.Id, LinkFields.Specification);
+
+        var rows = Under(root).OrderByDescending(n => n.Id).ToList();
+        int count = BulkEditService.ConvertText(_repo, rows, new[] { "colName", "colSpec" }, TextConvertMode.Narrow, false);
+
+        var after = _repo.GetSubtreeOf(root.Id).ToDictionary(n => n.Id);
+        Assert.Equal(2, count);
+        Assert.Equal("ABC", after[src.Id].Name);
+        Assert.Equal("type 1", after[src.Id].Specification);
+        Assert.Equal("ｍ", after[src.Id].Unit);                  // 選んでいない列
+        Assert.Equal("XYZ", after[dst.Id].Name);
+        Assert.Equal("type 1", after[dst.Id].Specification);     // リンク元の値のまま
+    }
+}
