@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using EstimationHelper.Data;
+using EstimationHelper.Licensing;
 using EstimationHelper.Models;
 using Krypton.Docking;
 using Krypton.Navigator;
@@ -106,6 +107,9 @@ public partial class MainForm : KryptonForm
         Controls.Add(_ribbon);
 
         BuildRibbon();
+        EventHandler editionChanged = (_, _) => RefreshEdition();
+        LicenseService.Changed += editionChanged;
+        Disposed += (_, _) => LicenseService.Changed -= editionChanged;
         BuildDocking();
         RestoreDockingLayout();
         FormPlacement.RestoreWindow(this);
@@ -169,7 +173,6 @@ public partial class MainForm : KryptonForm
         if (_currentEstimateId is null) return false;
 
         var root = _allNodes.First(n => n.Id == rootId);
-        Text = $"{AppTitle} - {FlattenLine(root.Name)}";
         _statusLabel.Text = $"「{FlattenLine(root.Name)}」を開きました。";
         UpdateUndoButton();
         if (_viewEstimateRef is { Visible: true }) _viewEstimateRef.SetCurrentEstimate(rootId);
@@ -237,6 +240,7 @@ public partial class MainForm : KryptonForm
             .OrderBy(n => n.SortOrder).ThenBy(n => n.Id)
             .ToLookup(n => n.ParentId!.Value);
         var root = _allNodes.First(n => n.Id == rootId);
+        Text = $"{AppTitle} - {FlattenLine(root.Name)}";
         TreeNode Build(EstimateNode node)
         {
             var tn = new TreeNode(LabelWithLevel(node)) { Tag = node };

@@ -53,6 +53,16 @@ public partial class MainForm
         LicenseService.Purchase(this);
     }
 
+    /// <summary>使用形態が変わったら、製品版の印のあるボタンと、製品版だけのパネルを合わせ直す。</summary>
+    private void RefreshEdition()
+    {
+        _ribbon.RibbonTabs.Clear();
+        BuildRibbon();
+        UpdateUndoButton();
+        SyncAddTab();
+        HideTrialOnlyPages();
+    }
+
     private void OpenDatabaseSwitcher()
     {
         if (!LicenseService.RequireFull(this, "データベース接続")) return;

@@ -15,7 +15,12 @@ public sealed class TestDb : IDisposable
 
     public string Path => System.IO.Path.Combine(Folder, "estimation.db");
 
-    public TestDb() => Database.Open(Path);
+    /// <summary>製品版の機能も無料版のまま (ライセンスキー無し) で試す。</summary>
+    public TestDb()
+    {
+        Licensing.LicenseService.Initialize(Array.Empty<string>());
+        Database.Open(Path);
+    }
 
     public void Dispose()
     {
