@@ -60,6 +60,16 @@ internal static class DialogKit
         return t;
     }
 
+    /// <summary>2列の表を載せたタブを足す。</summary>
+    public static TableLayoutPanel Tab(TabControl tabs, string title)
+    {
+        var page = new TabPage(title);
+        var table = Table();
+        page.Controls.Add(table);
+        tabs.TabPages.Add(page);
+        return table;
+    }
+
     /// <summary>表に1行足す（ラベルが空ならラベル欄は空ける）。</summary>
     public static void Row(TableLayoutPanel t, string label, Control c)
     {

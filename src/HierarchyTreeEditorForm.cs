@@ -50,7 +50,7 @@ public sealed class HierarchyTreeEditorForm : Form
         _tree.DragDrop += (_, e) =>
         {
             if (DropAt(e) is not { } d) return;
-            var error = Move(_pool, d.Moved, (EstimateNode)d.Target.Tag, d.Mode);
+            var error = MoveNode(_pool, d.Moved, (EstimateNode)d.Target.Tag, d.Mode);
             if (error != null) { _status.Text = error; return; }
             Fill(d.Moved.Id);
             _status.Text = $"「{Label(d.Moved)}」を移動しました。保存で書き込みます。";
@@ -109,7 +109,7 @@ public sealed class HierarchyTreeEditorForm : Form
     /// 新旧の親の子の並び順と、移した行と配下（明細行も）のレベルを振り直す。
     /// 移せないときは理由を返し、<paramref name="pool"/> は変えない。移せたら null。
     /// </summary>
-    public static string? Move(List<EstimateNode> pool, EstimateNode moved, EstimateNode target, TreeDropMode mode)
+    public static string? MoveNode(List<EstimateNode> pool, EstimateNode moved, EstimateNode target, TreeDropMode mode)
     {
         if (moved.ParentId is not { } oldParentId) return "見積（いちばん上）は移動できません。";
         var byParent = pool.ToLookup(n => n.ParentId);

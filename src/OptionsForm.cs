@@ -31,7 +31,7 @@ public sealed class OptionsForm : Form
         Result = snapshot;
 
         var tabs = new TabControl { Dock = DockStyle.Fill };
-        var calc = AddTab(tabs, "数量・金額");
+        var calc = DialogKit.Tab(tabs, "数量・金額");
         DialogKit.Row(calc, "数量の小数桁数", _qtyDecimals);
         DialogKit.Row(calc, "数量の丸め", _qtyRound);
         DialogKit.Row(calc, "", _qtyForceInt);
@@ -40,7 +40,7 @@ public sealed class OptionsForm : Form
         DialogKit.Row(calc, "既定の消費税率(%)", _tax);
         DialogKit.Row(calc, "", _hideExec);
 
-        var conv = AddTab(tabs, "文字の自動変換");
+        var conv = DialogKit.Tab(tabs, "文字の自動変換");
         DialogKit.Row(conv, "", _autoEnabled);
         for (int i = 0; i < RuleLabels.Length; i++)
         {
@@ -64,15 +64,6 @@ public sealed class OptionsForm : Form
             }));
         ok.Click += (_, _) => Result = Read();
         LoadValues(snapshot);
-    }
-
-    private static TableLayoutPanel AddTab(TabControl tabs, string title)
-    {
-        var page = new TabPage(title);
-        var table = DialogKit.Table();
-        page.Controls.Add(table);
-        tabs.TabPages.Add(page);
-        return table;
     }
 
     private static TextConvertRule[] Rules(AutoConvertSettings a) =>

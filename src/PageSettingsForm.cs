@@ -39,7 +39,7 @@ public sealed class PageSettingsForm : Form
         Result = settings;
         var tabs = new TabControl { Dock = DockStyle.Fill };
 
-        var t = AddTab(tabs, "用紙・行");
+        var t = DialogKit.Tab(tabs, "用紙・行");
         Bind(t, "1ページの行数", nameof(PageSettings.RowsPerPage), 1, 100);
         Bind(t, "行の高さ(pt)", nameof(PageSettings.RowHeightPt), 10, 100);
         Bind(t, "上の余白(mm)", nameof(PageSettings.MarginTopMm), 0, 60);
@@ -52,7 +52,7 @@ public sealed class PageSettingsForm : Form
         Bind(t, "金額を印刷しない", nameof(PageSettings.HideAmount));
         Bind(t, "一式の行は単価を印刷しない", nameof(PageSettings.HideUnitPriceForLumpSum));
 
-        t = AddTab(tabs, "列見出し・文言");
+        t = DialogKit.Tab(tabs, "列見出し・文言");
         foreach (var (label, prop) in new[]
         {
             ("番号の列", "HdrNumber"), ("名称の列", "HdrName"), ("摘要の列", "HdrSpec"), ("数量の列", "HdrQty"),
@@ -65,7 +65,7 @@ public sealed class PageSettingsForm : Form
         }
         Bind(t, "区分の小計行に名称を入れる", nameof(PageSettings.SectionSubtotalInsertName));
 
-        t = AddTab(tabs, "ヘッダー・番号");
+        t = DialogKit.Tab(tabs, "ヘッダー・番号");
         foreach (var (label, prop) in new[]
         {
             ("ヘッダー左", "HeaderLeft"), ("ヘッダー中央", "HeaderCenter"), ("ヘッダー右", "HeaderRight"),
@@ -76,7 +76,7 @@ public sealed class PageSettingsForm : Form
         }
         for (int level = 1; level <= PageSettings.MaxLevel; level++) Bind(t, $"第{level}階層の番号", $"NumFmtL{level}");
 
-        t = AddTab(tabs, "色");
+        t = DialogKit.Tab(tabs, "色");
         foreach (var (label, prop) in new[]
         {
             ("列見出しの行", "ColorHeader"), ("合計の行", "ColorTotal"), ("総括表の上位の行", "ColorParent"),
@@ -87,7 +87,7 @@ public sealed class PageSettingsForm : Form
         }
         Bind(t, "実行予算書には色を付けない", nameof(PageSettings.BudgetNoColor));
 
-        t = AddTab(tabs, "書体");
+        t = DialogKit.Tab(tabs, "書体");
         foreach (var p in typeof(PrintFontSet).GetProperties().Where(p => p.PropertyType == typeof(PrintFontSpec)))
         {
             BindFont(t, FontLabels.TryGetValue(p.Name, out var label) ? label : p.Name, p);
@@ -108,15 +108,6 @@ public sealed class PageSettingsForm : Form
             }));
         ok.Click += (_, _) => SaveAll();
         LoadAll(settings);
-    }
-
-    private static TableLayoutPanel AddTab(TabControl tabs, string title)
-    {
-        var page = new TabPage(title);
-        var table = DialogKit.Table();
-        page.Controls.Add(table);
-        tabs.TabPages.Add(page);
-        return table;
     }
 
     private void LoadAll(PageSettings s)

@@ -79,17 +79,17 @@ public class EstimateJobsTests
         };
         var byId = pool.ToDictionary(n => n.Id);
 
-        Assert.NotNull(HierarchyTreeEditorForm.Move(pool, byId[7], byId[5], TreeDropMode.Into));
-        Assert.NotNull(HierarchyTreeEditorForm.Move(pool, byId[2], byId[4], TreeDropMode.Into));
-        Assert.NotNull(HierarchyTreeEditorForm.Move(pool, byId[1], byId[2], TreeDropMode.Before));
+        Assert.NotNull(HierarchyTreeEditorForm.MoveNode(pool, byId[7], byId[5], TreeDropMode.Into));
+        Assert.NotNull(HierarchyTreeEditorForm.MoveNode(pool, byId[2], byId[4], TreeDropMode.Into));
+        Assert.NotNull(HierarchyTreeEditorForm.MoveNode(pool, byId[1], byId[2], TreeDropMode.Before));
         Assert.Equal((1L, 2, 1), (byId[7].ParentId!.Value, byId[7].Level, byId[7].SortOrder));
 
-        Assert.Null(HierarchyTreeEditorForm.Move(pool, byId[7], byId[4], TreeDropMode.Into));
+        Assert.Null(HierarchyTreeEditorForm.MoveNode(pool, byId[7], byId[4], TreeDropMode.Into));
         Assert.Equal((4L, 5, 1), (byId[7].ParentId!.Value, byId[7].Level, byId[7].SortOrder));
         Assert.Equal(6, byId[8].Level);
         Assert.Equal(1, byId[9].SortOrder);
 
-        Assert.Null(HierarchyTreeEditorForm.Move(pool, byId[4], byId[2], TreeDropMode.Before));
+        Assert.Null(HierarchyTreeEditorForm.MoveNode(pool, byId[4], byId[2], TreeDropMode.Before));
         Assert.Equal((1L, 2, 0), (byId[4].ParentId!.Value, byId[4].Level, byId[4].SortOrder));
         Assert.Equal(new[] { 3, 4, 3, 4 }, new[] { byId[5].Level, byId[6].Level, byId[7].Level, byId[8].Level });
         Assert.Equal(new[] { 1, 2 }, new[] { byId[2].SortOrder, byId[9].SortOrder });
