@@ -116,11 +116,12 @@ public partial class MainForm : KryptonForm
 
         Shown += (_, _) =>
         {
+            // 見積を開くとステータス欄の高さが変わるので、仕切りは開いたあとに戻す
+            OpenStartupEstimate();
             _split.SplitterDistance = 260;
             _rightSplit.SplitterDistance = Math.Max(60, _rightSplit.Height - 170);
             FormPlacement.RestoreSplitter(_split, SplitterTree);
             FormPlacement.RestoreSplitter(_rightSplit, SplitterSummary);
-            OpenStartupEstimate();
         };
         FormClosing += (_, _) =>
         {

@@ -185,6 +185,13 @@ public partial class MainForm
             _childBinding.Add(MakePlaceholder(node));
         _childBinding.RaiseListChangedEvents = true;
         _childBinding.ResetBindings();
+        // Mono は行の高さを文字に合わせないので、改行のある名称・摘要・備考が全部見える高さにする
+        foreach (DataGridViewRow row in _grid.Rows)
+        {
+            var n = _childBinding[row.Index];
+            int lines = new[] { n.Name, n.Specification, n.Remarks }.Max(t => (t ?? "").Split('\n').Length);
+            if (lines > 1) row.Height = lines * (_grid.Font.Height + 4) + 4;
+        }
         _suppressGridEvents = false;
         _subtotalRange = null;
         if (_childBinding.Count > 0) SetCurrentCell(0, "colName");

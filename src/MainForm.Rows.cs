@@ -247,8 +247,10 @@ public partial class MainForm
             CenteredMessage.Show("元に戻せませんでした。\n" + ex.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return;
         }
-        ReloadTree(_selectedNodeId);
-        JumpToRow(entry.FocusId);
+        // 戻した行は、その行が並ぶ階層を開いて選ぶ（階層行でも中へは入らない）
+        var focus = entry.Deleted.Concat(entry.Changed).FirstOrDefault(n => n.Id == entry.FocusId);
+        ReloadTree(focus?.ParentId ?? _selectedNodeId);
+        HighlightRowById(entry.FocusId);
         _statusLabel.Text = $"元に戻しました: {entry.Label}";
     }
 

@@ -13,7 +13,7 @@ public sealed class MasterForm : Form
     public MasterForm()
     {
         Text = "マスタ管理";
-        ClientSize = new Size(1000, 560);
+        ClientSize = new Size(1100, 560);
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = false;
         AppIcon.Apply(this);
@@ -59,6 +59,15 @@ public sealed class MasterForm : Form
             _grid.CellValueChanged += (_, e) => { if (e.RowIndex >= 0) _table.Update((IMasterSortable)_items[e.RowIndex]!); };
             _grid.DataError += (_, e) =>
             {
+                // 表に出ている「1,200」や ¥ 付きの数値は表が読めないので、取込と同じ読み方で直して確定し直す
+                var probe = _table.Create();
+                if (_grid.EditingControl is { } box && _table.TrySet(probe, e.ColumnIndex, box.Text, out var _)
+                    && _table.Get(probe, e.ColumnIndex) is var plain && plain != box.Text)
+                {
+                    box.Text = plain;
+                    BeginInvoke(new Action(() => _grid.EndEdit()));
+                    return;
+                }
                 CenteredMessage.Show("入力した値を読めません。数値を入れてください。", "入力エラー", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 e.Cancel = true;
             };
