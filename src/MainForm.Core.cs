@@ -209,8 +209,10 @@ public partial class MainForm : KryptonForm
         _childBinding.Clear();
         _suppressGridEvents = false;
         _summaryRows.Clear();
+        ApplyExecutionColumnVisibility();
         Text = AppTitle;
         _statusLabel.Text = "見積が開かれていません。";
+        _totalsLabel.Text = string.Empty;
     }
 
     /// <summary>見積の行と集計を読み直し、ツリーを作り直して選択を戻す。</summary>

@@ -153,7 +153,12 @@ namespace EstimationHelper {
             }
         }
 
-        private EstimateRow? CurrentRow() => _grid.CurrentRow?.DataBoundItem as EstimateRow;
+        /// <summary>選択中の見積。選ばれていなければ知らせて null。</summary>
+        private EstimateRow? CurrentRow() {
+            if (_grid.CurrentRow?.DataBoundItem is EstimateRow r) return r;
+            CenteredMessage.Show("見積を選択してください。", "見積の選択", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            return null;
+        }
 
         private void OpenSelected() {
             if (CurrentRow() is not { } r) return;

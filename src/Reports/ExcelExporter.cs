@@ -26,15 +26,16 @@ public static class ExcelExporter
                 ws = single ??= wb.AddWorksheet(SheetName(wb, data.EstimateName));
                 if (row > 1) row++;
             }
-            row = WriteSection(ws, row, section, data.PageSettings, options);
+            row = WriteSection(ws, row, section, data, options);
         }
         foreach (var ws in wb.Worksheets) SetWidths(ws);
         wb.SaveAs(path);
     }
 
     /// <summary>1 セクションを row 行目から書き、次に空いている行を返す</summary>
-    private static int WriteSection(IXLWorksheet ws, int row, ReportSection section, PageSettings ps, ExcelExportOptions options)
+    private static int WriteSection(IXLWorksheet ws, int row, ReportSection section, EstimateReportData data, ExcelExportOptions options)
     {
+        var ps = data.PageSettings;
         ws.Cell(row, 1).Value = string.IsNullOrEmpty(section.Breadcrumb) ? section.Title : section.Breadcrumb;
         ws.Cell(row, 1).Style.Font.Bold = true;
         row++;
@@ -63,8 +64,20 @@ public static class ExcelExporter
 
         ws.Cell(row, 2).Value = section.SubtotalLabel;
         SetNumber(ws.Cell(row, 7), section.Subtotal);
-        if (section.IsSummary) Fill(ws, row, options, ps.ColorTotalEnabled, ps.ColorTotalArgb);
-        else Fill(ws, row, options, ps.ColorSectionSubtotalEnabled, ps.ColorSectionSubtotalArgb);
+        if (!section.IsSummary)
+        {
+            Fill(ws, row, options, ps.ColorSectionSubtotalEnabled, ps.ColorSectionSubtotalArgb);
+            return row + 1;
+        }
+        Fill(ws, row, options, ps.ColorTotalEnabled, ps.ColorTotalArgb);
+        // 総括表は PDF と同じく、合計の下に消費税と税込合計を置く
+        foreach (var (label, amount) in new[] { ($"消費税（{data.TaxRate:0.##}%）", data.TaxAmount), ("税込合計", data.GrandTotal) })
+        {
+            row++;
+            ws.Cell(row, 2).Value = label;
+            SetNumber(ws.Cell(row, 7), amount);
+            Fill(ws, row, options, ps.ColorTotalEnabled, ps.ColorTotalArgb);
+        }
         return row + 1;
     }
 

@@ -55,6 +55,7 @@ public class OutputImportTests
             var total = summary.CellsUsed().Single(c => c.GetString() == data.Sections[0].SubtotalLabel).CellRight(5);
             Assert.True(total.Value.IsNumber);
             Assert.Equal(85000d, total.GetDouble());
+            Assert.Equal((double)data.GrandTotal, summary.CellsUsed().Single(c => c.GetString() == "税込合計").CellRight(5).GetDouble());
             Assert.Contains(wb.Worksheets, ws => ws.CellsUsed().Any(c => c.GetString() == "足場"));
         }
 
