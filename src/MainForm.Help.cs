@@ -69,20 +69,14 @@ public partial class MainForm
         using var dlg = new DatabaseSwitchForm();
         if (dlg.ShowDialog(this) != DialogResult.OK || dlg.SelectedPath is not { } path) return;
         if (DatabaseRegistry.IsSame(path, Database.CurrentPath)) return;
-        try
-        {
-            BackupService.Inspect(path);
-            CloseCurrentEstimate();
-            LockService.ReleaseAll();
-            Database.Open(path);
-            DatabaseRegistry.Add(path);
-            OpenStartupEstimate();
-            _statusLabel.Text = $"データベースを切り替えました: {path}";
-        }
+        CloseCurrentEstimate();
+        try { Database.SwitchTo(path); }
         catch (Exception ex)
         {
             CenteredMessage.Show("切り替えできませんでした。\n\n" + ex.Message, "データベース接続", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
+        OpenStartupEstimate();
+        _statusLabel.Text = $"データベース: {Database.CurrentPath}";
     }
 
     private void BackupAllData()

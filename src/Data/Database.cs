@@ -30,6 +30,18 @@ public static class Database
         _currentPath = full;
     }
 
+    /// <summary>
+    /// データベース接続の切り替え: 見積のデータファイルか確かめ、このセッションの使用中の印を外してから
+    /// 切り替え、使ったファイルの一覧に載せる。読めないファイルなら何も変えずに例外。
+    /// </summary>
+    public static void SwitchTo(string path)
+    {
+        BackupService.Inspect(path);
+        LockService.ReleaseAll();
+        Open(path);
+        DatabaseRegistry.Add(path);
+    }
+
     /// <summary>空のデータファイルを新しく作る（いまのファイルは切り替えない）。</summary>
     public static void CreateNew(string path)
     {

@@ -195,6 +195,33 @@ public class DataTests
     }
 
     [Fact]
+    public void SwitchTo_OtherDataFile_ReleasesLocksAndRefusesForeignFile()
+    {
+        using var db = new TestDb();
+        var (root, _, _) = SmallEstimate();
+        Assert.True(LockService.TryAcquireEstimate(root.Id, out _));
+        var other = Path.Combine(db.Folder, "other.db");
+        Database.CreateNew(other);
+        Database.WithDatabase(other, () => { SmallEstimate("別ファイルの見積"); return 0; });
+        try
+        {
+            Database.SwitchTo(other);
+            Assert.Equal("別ファイルの見積", Assert.Single(_repo.GetRoots()).Name);
+            Assert.Contains(DatabaseRegistry.GetKnown(), p => DatabaseRegistry.IsSame(p, other));
+            Assert.Null(Database.WithDatabase(db.Path, () => LockService.PeekEstimate(root.Id)));   // 元のファイルの印は外れた
+
+            var text = Path.Combine(db.Folder, "memo.db");
+            File.WriteAllText(text, "見積データではない");
+            Assert.Throws<InvalidDataException>(() => Database.SwitchTo(text));
+            Assert.True(DatabaseRegistry.IsSame(other, Database.CurrentPath));
+        }
+        finally
+        {
+            DatabaseRegistry.Remove(other);
+        }
+    }
+
+    [Fact]
     public void CopyTo_OtherDataFile_AddsEstimateWithNewIdAndLinks()
     {
         using var db = new TestDb();
