@@ -81,4 +81,13 @@ public class ToolsTests
         Assert.Equal("XYZ", after[dst.Id].Name);
         Assert.Equal("type 1", after[dst.Id].Specification);     // リンク元の値のまま
     }
+
+    [Fact]
+    public void TextConvert_KatakanaVoicedMarks_SpacesAndNameTail()
+    {
+        Assert.Equal("ｶﾞｽ管 ﾊﾟｲﾌﾟ ｳﾞｪ", TextConvert.Apply("ガス管　パイプ　ヴェ", TextConvertMode.Narrow, false));
+        Assert.Equal("ガス管　パイプ", TextConvert.Apply("ｶﾞｽ管 ﾊﾟｲﾌﾟ", TextConvertMode.Wide, false));
+        Assert.Equal("VVF　2.0", TextConvert.Apply("ｖｖｆ　２．０", TextConvertMode.NarrowUpper, true));   // 空白は残す
+        Assert.Equal("PF管\nサヤ管", TextConvert.ApplySplitByNewline("ＰＦ管\nｻﾔ管", TextConvertMode.Narrow, false, TextConvertMode.Wide, false));
+    }
 }
