@@ -18,7 +18,11 @@ public partial class MainForm
             CenteredMessage.Show($"操作説明書が見つかりません。\n{path}", "操作説明書", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
+        // Linux (Mono) の関連付けは xdg-open が受け持つ
+        var opener = Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", $"\"{path}\"")
+            : new ProcessStartInfo(path) { UseShellExecute = true };
+        try { Process.Start(opener); }
         catch (Exception ex)
         {
             CenteredMessage.Show($"操作説明書を開けませんでした。\n{path}\n\n{ex.Message}", "操作説明書", MessageBoxButtons.OK, MessageBoxIcon.Warning);
