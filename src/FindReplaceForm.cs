@@ -103,7 +103,8 @@ public sealed class FindReplaceForm : Form
         {
             _repo.Update(fresh);
             _reload();
-            _pos--;
+            // 置換後もまだ含むなら（置換後の文字列が検索する文字列を含むとき）その所は見つけた所に残る
+            if (!FindReplaceService.Find([fresh], _txtFind.Text).Any(h => h.Column == column)) _pos--;
         }
         FindNext();
         if (linked) _status.Text = "リンク元から写している列は置換できません。 " + _status.Text;

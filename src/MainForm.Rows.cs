@@ -106,7 +106,7 @@ public partial class MainForm
 
     /// <summary>経費行（数量を % として、上の行の金額に掛ける）を挿入する。</summary>
     private void InsertExpenseAbove() =>
-        InsertAboveCurrent(new EstimateNode { Name = "諸経費", IsExpense = true, Unit = EstimateNode.PercentUnit },
+        InsertAboveCurrent(new EstimateNode { Name = "諸経費", IsExpense = true, Unit = EstimateNode.PercentUnit, ActualUnit = EstimateNode.PercentUnit },
             "経費行を挿入しました。数量に % を入力してください。", "colQty");
 
     private void InsertAboveCurrent(EstimateNode node, string message, string focusColumn)

@@ -448,7 +448,7 @@ namespace EstimationHelper
                 Level = parent.Level + 1,
                 Quantity = 1,
                 ActualUnitPrice = 0,
-                SortOrder = int.MaxValue,
+                SortOrder = MakePlaceholder(parent).SortOrder,
             };
             view.Options.ApplyTo(newNode, picked.Name, picked.Category, picked.Spec, picked.Unit, picked.UnitPrice, picked.Remarks);
             try

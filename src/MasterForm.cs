@@ -191,7 +191,7 @@ public sealed class MasterForm : Form
             }
             using var preview = new MasterImportPreview(_table, rows);
             if (preview.ShowDialog(this) != DialogResult.OK) return;
-            var result = MasterCsvImporter.Apply(_table, rows);
+            var result = MasterCsvImporter.Apply(_table, cells[0], rows);
             var msg = $"追加 {result.Added} 件 / 上書き {result.Updated} 件 / 取り込まなかった行 {result.Skipped} 件";
             if (result.Errors.Count > 0) msg += "\n\n" + string.Join("\n", result.Errors.Take(10));
             CenteredMessage.Show(msg, "取込完了", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -24,6 +24,9 @@ public sealed class OptionsForm : Form
     /// <summary>OK で確定した設定。</summary>
     public OptionsSnapshot Result { get; private set; }
 
+    /// <summary>「既定に戻す」を押した。保存した既定は OK で閉じたときに消す。</summary>
+    private bool _clearDefault;
+
     public OptionsForm(OptionsSnapshot snapshot)
     {
         DialogKit.Prepare(this, "オプション設定", 520, 400);
@@ -54,15 +57,20 @@ public sealed class OptionsForm : Form
         var ok = DialogKit.AddButtons(this,
             DialogKit.Button("既定として保存", () =>
             {
+                _clearDefault = false;
                 SettingsDefaults.SaveOptions(Read());
                 CenteredMessage.Show("いまの設定を既定として保存しました。", "オプション設定");
             }),
             DialogKit.Button("既定に戻す", () =>
             {
-                SettingsDefaults.ClearOptions();
-                LoadValues(SettingsDefaults.LoadOptions());
+                _clearDefault = true;
+                LoadValues(new OptionsSnapshot());
             }));
-        ok.Click += (_, _) => Result = Read();
+        ok.Click += (_, _) =>
+        {
+            Result = Read();
+            if (_clearDefault) SettingsDefaults.ClearOptions();
+        };
         LoadValues(snapshot);
     }
 

@@ -32,6 +32,9 @@ public sealed class PageSettingsForm : Form
     /// <summary>編集したページ設定（OK のときに値が入る）。</summary>
     public PageSettings Result { get; }
 
+    /// <summary>「既定に戻す」を押した。保存した既定は OK で閉じたときに消す。</summary>
+    private bool _clearDefault;
+
     public PageSettingsForm(PageSettings settings)
     {
         DialogKit.Prepare(this, "ページ設定", 560, 560);
@@ -97,16 +100,21 @@ public sealed class PageSettingsForm : Form
         var ok = DialogKit.AddButtons(this,
             DialogKit.Button("既定として保存", () =>
             {
+                _clearDefault = false;
                 SaveAll();
                 SettingsDefaults.SavePageSettings(Result);
                 CenteredMessage.Show("いまの設定を新しい見積の既定として保存しました。", "ページ設定");
             }),
             DialogKit.Button("既定に戻す", () =>
             {
-                SettingsDefaults.ClearPageSettings();
-                LoadAll(SettingsDefaults.LoadPageSettings(Result.EstimateRootId));
+                _clearDefault = true;
+                LoadAll(PageSettings.CreateDefault(Result.EstimateRootId));
             }));
-        ok.Click += (_, _) => SaveAll();
+        ok.Click += (_, _) =>
+        {
+            SaveAll();
+            if (_clearDefault) SettingsDefaults.ClearPageSettings();
+        };
         LoadAll(settings);
     }
 

@@ -93,7 +93,7 @@ public static class BackupService
         OptionsSettings.Forget();
     }
 
-    /// <summary>.zip なら中の .db を一時ファイルへ取り出して渡す（終わったら消す）。.db はそのまま渡す。</summary>
+    /// <summary>.zip なら中のデータファイルを一時ファイルへ取り出して渡す（終わったら消す）。.db はそのまま渡す。</summary>
     private static T WithDbFile<T>(string path, Func<string, T> func)
     {
         if (!IsZip(path)) return func(path);
@@ -102,8 +102,8 @@ public static class BackupService
         {
             using (ZipArchive zip = ZipFile.OpenRead(path))
             {
-                ZipArchiveEntry entry = zip.Entries.FirstOrDefault(e => e.FullName.EndsWith(".db", StringComparison.OrdinalIgnoreCase))
-                    ?? throw NotOurs(path);
+                // バックアップはデータファイルを 1 つ、その名前（.db とは限らない）で持つ
+                ZipArchiveEntry entry = zip.Entries.FirstOrDefault() ?? throw NotOurs(path);
                 entry.ExtractToFile(temp);
             }
             return func(temp);

@@ -25,7 +25,11 @@ public static class DeleteUndoService
         foreach (EstimateNode n in e.Deleted.OrderBy(n => n.Level))
             repo.Restore(n);
         foreach (EstimateNode n in e.Changed)
+        {
             repo.Update(n);
+            // リンクを戻した行は、リンク元のいまの値を写し直す
+            if (n.LinkSourceId is { } sourceId) repo.SetLink(n.Id, sourceId, n.LinkFields);
+        }
         return 0;
     });
 }

@@ -163,9 +163,10 @@ public static class MasterCsvImporter
         return result;
     }
 
-    /// <summary>プレビューの行を反映する。上書きは取込元に列がある項目だけでなく全項目を書き換える。</summary>
-    public static MasterCsvResult Apply(MasterTable table, IEnumerable<MasterCsvRow> rows)
+    /// <summary>プレビューの行を反映する。上書きは取込元に列がある項目 (見出し <paramref name="header"/> で対応付いた列) だけを書き換える。</summary>
+    public static MasterCsvResult Apply(MasterTable table, List<string> header, IEnumerable<MasterCsvRow> rows)
     {
+        var mapped = MapHeader(table, header);
         var existing = table.Load().Cast<IMasterSortable>().GroupBy(i => table.KeyOf(i)).ToDictionary(g => g.Key, g => g.First());
         var result = new MasterCsvResult();
         var nextOrder = existing.Count == 0 ? 1 : existing.Values.Max(i => i.SortOrder) + 1;
@@ -179,7 +180,7 @@ public static class MasterCsvImporter
             }
             if (existing.TryGetValue(row.Key, out var old))
             {
-                foreach (var f in table.Fields) table.TrySet(old, f.Index, table.Get(item, f.Index), out _);
+                foreach (var f in table.Fields.Where(f => mapped.Contains(f.Index))) table.TrySet(old, f.Index, table.Get(item, f.Index), out _);
                 table.Update(old);
                 result.Updated++;
             }

@@ -68,6 +68,8 @@ public static class BcsCsv
                 throw new InvalidDataException($"{i + 1} 行目の階層 ({node.Level}) が正しくありません。");
             nodes.Add(node);
         }
+        if (nodes.Count == 0)
+            throw new InvalidDataException("BCS CSV に取り込む行がありません。");
 
         var repo = new NodeRepository();
         var parents = new long[7];

@@ -306,6 +306,7 @@ public class DataTests
     public void BackupThenRestore_BringsDataBack()
     {
         using var db = new TestDb();
+        Database.Open(Path.Combine(db.Folder, "現場C.sqlite")); // .db で終わらないデータファイルも戻せる
         var (root, _, _) = SmallEstimate();
         var zip = BackupService.Backup(Path.Combine(db.Folder, "backups"));
         Assert.Matches(@"見積データ_\d{8}_\d{6}\.zip$", zip);
@@ -351,6 +352,14 @@ public class DataTests
         var dst = _repo.GetSubtreeOf(root.Id).Single(n => n.Id == target.Id);
         Assert.Equal(1200m, dst.EstimateUnitPrice);
         Assert.Equal("クロス2", dst.Name);
+
+        // リンクの解除を元に戻すと、解除の間に変わったリンク元の値を写し直す
+        var linked = DeleteUndoService.Copy(dst);
+        _repo.SetLink(target.Id, null, 0);
+        src.EstimateUnitPrice = 1300;
+        _repo.Update(src);
+        DeleteUndoService.Undo(_repo, new DeleteUndoEntry("リンクの解除", [], [linked], target.Id));
+        Assert.Equal(1300m, _repo.GetSubtreeOf(root.Id).Single(n => n.Id == target.Id).EstimateUnitPrice);
     }
 
     [Fact]

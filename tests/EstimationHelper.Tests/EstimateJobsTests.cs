@@ -65,6 +65,28 @@ public class EstimateJobsTests
         Assert.Empty(FindReplaceService.Find(rows.Values, "見つからない文字"));
     }
 
+    [Fact]
+    public void 置換は置換後も含む所を飛ばして次の所へ進む()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var k = Add(root, "仮設", hier: true);
+        var a = Add(k, "外部足場");
+        var b = Add(k, "単管", spec: "枠組足場 W600");
+        using var form = new FindReplaceForm(_repo, () => root.Id, _ => { }, () => { });
+        form.Show();
+        var boxes = Ui.All<System.Windows.Forms.TextBox>(form).ToList();
+        (boxes[0].Text, boxes[1].Text) = ("足場", "仮設足場");
+
+        Ui.Click(form, "置換"); // 1 つ目を見つける
+        Ui.Click(form, "置換"); // 置換して 2 つ目へ
+        Ui.Click(form, "置換");
+
+        var rows = _repo.GetSubtreeOf(root.Id).ToDictionary(n => n.Id);
+        Assert.Equal(("外部仮設足場", "枠組仮設足場 W600"), (rows[a.Id].Name, rows[b.Id].Specification));
+        form.Close();
+    }
+
     private static EstimateNode N(long id, long? parent, int level, int sort, bool hier = true)
         => new() { Id = id, ParentId = parent, Level = level, SortOrder = sort, IsHierarchy = hier, Name = "n" + id };
 

@@ -32,7 +32,45 @@ public class MainFormTests
         form.Close();
     }
 
-    private static void Type(DataGridView grid, int row, string column, string text)
+    [Fact]
+    public void 経費行挿入の行は実行単位も_percent_になる()
+    {
+        using var db = new TestDb();
+        using var form = new MainForm();
+        form.Show();
+        Application.DoEvents();
+
+        Ui.Call(form, "InsertExpenseAbove");
+
+        var expense = new NodeRepository().GetAll().Single(n => n.IsExpense);
+        Assert.Equal((EstimateNode.PercentUnit, EstimateNode.PercentUnit), (expense.Unit, expense.ActualUnit));
+        form.Close();
+    }
+
+    [Fact]
+    public void マスタから末尾に追加した後に打った行はその後ろに並ぶ()
+    {
+        using var db = new TestDb();
+        new MaterialRepository().Insert(new MaterialMaster { Name = "石膏ボード", Unit = "枚", UnitPrice = 800 });
+        using var form = new MainForm();
+        form.Show();
+        Application.DoEvents();
+        Ui.Call(form, "InsertFromMaster");
+        Application.DoEvents();
+
+        var grid = FindGrid(form, "colName");
+        grid.CurrentCell = grid["colName", grid.Rows.Count - 1]; // 新規入力の行を選んだまま追加する
+        Ui.Call(form, "InsertPickedFromMaster", true);
+        Application.DoEvents();
+        Type(grid, grid.Rows.Count - 1, "colName", "手入力の行");
+
+        var root = new NodeRepository().GetRoots().Single();
+        var names = new NodeRepository().GetChildren(root.Id).OrderBy(n => n.SortOrder).ThenBy(n => n.Id).Select(n => n.Name);
+        Assert.Equal(new[] { "石膏ボード", "手入力の行" }, names);
+        form.Close();
+    }
+
+    internal static void Type(DataGridView grid, int row, string column, string text)
     {
         grid.CurrentCell = grid[column, row];
         Assert.True(grid.BeginEdit(true));
@@ -41,13 +79,27 @@ public class MainFormTests
         Application.DoEvents();
     }
 
-    private static DataGridView FindGrid(Control parent, string column) =>
-        Find(parent, column) ?? throw new InvalidOperationException(column + " の表が見つかりません");
+    internal static DataGridView FindGrid(Control parent, string column) => Ui.All<DataGridView>(parent).First(g => g.Columns.Contains(column));
+}
 
-    private static DataGridView? Find(Control parent, string column)
+/// <summary>画面の部品を探して押し、リボンやメニューが呼ぶ非公開の操作を呼ぶ。</summary>
+internal static class Ui
+{
+    public static IEnumerable<T> All<T>(Control parent) where T : Control
     {
         foreach (Control c in parent.Controls)
-            if ((c is DataGridView g && g.Columns.Contains(column) ? g : Find(c, column)) is { } found) return found;
-        return null;
+        {
+            if (c is T t) yield return t;
+            foreach (var inner in All<T>(c)) yield return inner;
+        }
     }
+
+    public static void Click(Control parent, string text)
+    {
+        All<Button>(parent).First(b => b.Text == text).PerformClick();
+        Application.DoEvents();
+    }
+
+    public static object? Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(target, args);
 }

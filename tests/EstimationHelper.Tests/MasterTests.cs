@@ -11,20 +11,22 @@ public class MasterTests
         using var db = new TestDb();
         var table = MasterTable.Materials();
 
-        var first = MasterCsvImporter.Preview(table, Csv("品番,名称,単位,単価\nA1,鉄筋,t,\"98,000\"\nA2,型枠,m2,4500\n"));
+        var firstCells = Csv("品番,名称,単位,単価\nA1,鉄筋,t,\"98,000\"\nA2,型枠,m2,4500\n");
+        var first = MasterCsvImporter.Preview(table, firstCells);
         Assert.All(first, r => Assert.Equal(MasterCsvAction.Add, r.Action));
-        var added = MasterCsvImporter.Apply(table, first);
+        var added = MasterCsvImporter.Apply(table, firstCells[0], first);
         Assert.Equal(2, added.Added);
 
-        var second = MasterCsvImporter.Preview(table, Csv("コード,名称,単価\nA1,鉄筋 SD345,99000\nA3,,100\nA4,生コン,abc\n"));
+        var secondCells = Csv("コード,名称,単価\nA1,鉄筋 SD345,99000\nA3,,100\nA4,生コン,abc\n");
+        var second = MasterCsvImporter.Preview(table, secondCells);
         Assert.Equal(new[] { MasterCsvAction.Update, MasterCsvAction.Error, MasterCsvAction.Error }, second.Select(r => r.Action).ToArray());
-        var result = MasterCsvImporter.Apply(table, second);
+        var result = MasterCsvImporter.Apply(table, secondCells[0], second);
         Assert.Equal((0, 1, 2), (result.Added, result.Updated, result.Skipped));
 
         var all = new MaterialRepository().GetAll();
         Assert.Equal(2, all.Count);
         var a1 = all.Single(m => m.Code == "A1");
-        Assert.Equal(("鉄筋 SD345", 99000m), (a1.Name, a1.UnitPrice));
+        Assert.Equal(("鉄筋 SD345", 99000m, "t"), (a1.Name, a1.UnitPrice, a1.Unit)); // 単位の列が無いので単位は残る
     }
 
     [Fact]
@@ -41,7 +43,8 @@ public class MasterTests
     {
         using var db = new TestDb();
         var table = MasterTable.Customers();
-        MasterCsvImporter.Apply(table, MasterCsvImporter.Preview(table, CsvReader.ReadClipboardTable("宛名\t敬称\n山田工務店\t様\n佐藤建設\t御中")));
+        var cells = CsvReader.ReadClipboardTable("宛名\t敬称\n山田工務店\t様\n佐藤建設\t御中");
+        MasterCsvImporter.Apply(table, cells[0], MasterCsvImporter.Preview(table, cells));
         var before = new CustomerRepository().GetAll();
         Assert.Equal(new[] { "山田工務店", "佐藤建設" }, before.Select(c => c.Name));
 

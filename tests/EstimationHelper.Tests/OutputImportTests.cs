@@ -217,6 +217,8 @@ public class OutputImportTests
         long root = Seed(repo);
         BcsCsv.Write(repo.GetSubtreeOf(root), root, path);
         var lines = File.ReadAllLines(path, Encoding.GetEncoding(932)).ToList();
+        File.WriteAllLines(path, [lines[0], " "], Encoding.GetEncoding(932)); // 見出しと空白だけの行
+        Assert.Throws<InvalidDataException>(() => BcsCsv.Read(path));
         lines.Add("6,深すぎる行");
         File.WriteAllLines(path, lines, Encoding.GetEncoding(932));
         var ex = Assert.Throws<InvalidDataException>(() => BcsCsv.Read(path));

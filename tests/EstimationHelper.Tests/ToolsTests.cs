@@ -90,4 +90,24 @@ public class ToolsTests
         Assert.Equal("VVF　2.0", TextConvert.Apply("ｖｖｆ　２．０", TextConvertMode.NarrowUpper, true));   // 空白は残す
         Assert.Equal("PF管\nサヤ管", TextConvert.ApplySplitByNewline("ＰＦ管\nｻﾔ管", TextConvertMode.Narrow, false, TextConvertMode.Wide, false));
     }
+
+    [Fact]
+    public void 既定に戻すは組み込みの値を見せ_保存した既定はOKで閉じたときに消す()
+    {
+        using var db = new TestDb();
+        SettingsDefaults.SaveOptions(new OptionsSnapshot { DefaultTaxRate = 8m });
+        SettingsDefaults.SavePageSettings(new PageSettings { RowsPerPage = 7 });
+        using (var options = new OptionsForm(SettingsDefaults.LoadOptions()))
+        using (var page = new PageSettingsForm(SettingsDefaults.LoadPageSettings(0)))
+        {
+            options.Show();
+            page.Show();
+            Ui.Click(options, "既定に戻す");
+            Ui.Click(page, "既定に戻す");
+            Assert.True(SettingsDefaults.HasOptions && SettingsDefaults.HasPageSettings); // キャンセルなら残る
+            Ui.Click(options, "OK");
+            Ui.Click(page, "OK");
+        }
+        Assert.False(SettingsDefaults.HasOptions || SettingsDefaults.HasPageSettings);
+    }
 }
