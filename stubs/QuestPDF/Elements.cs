@@ -12,6 +12,14 @@ internal class Box : IContainer
     public virtual XSize Measure(DrawContext c, double w, double h) => Child?.Measure(c, w, h) ?? new XSize(0, 0);
 
     public virtual void Draw(DrawContext c, XRect r) => Child?.Draw(c, r);
+
+    /// <summary>ページ送り: 領域に入る分だけ描き、続きが残れば true（次のページで続きから）。入れ物は子に任せ、分けられない要素は丸ごと描く。</summary>
+    public virtual bool DrawPart(DrawContext c, XRect r)
+    {
+        if (GetType() == typeof(Box)) return Child?.DrawPart(c, r) ?? false;
+        Draw(c, r);
+        return false;
+    }
 }
 
 internal sealed class PaddingBox : Box
@@ -24,8 +32,11 @@ internal sealed class PaddingBox : Box
         return new XSize(s.Width + L + R, s.Height + T + B);
     }
 
-    public override void Draw(DrawContext c, XRect r)
-        => base.Draw(c, new XRect(r.X + L, r.Y + T, Math.Max(0, r.Width - L - R), Math.Max(0, r.Height - T - B)));
+    private XRect Inner(XRect r) => new(r.X + L, r.Y + T, Math.Max(0, r.Width - L - R), Math.Max(0, r.Height - T - B));
+
+    public override void Draw(DrawContext c, XRect r) => base.Draw(c, Inner(r));
+
+    public override bool DrawPart(DrawContext c, XRect r) => Child?.DrawPart(c, Inner(r)) ?? false;
 }
 
 /// <summary>Width/Height: 固定寸法。</summary>
@@ -89,6 +100,19 @@ internal sealed class BorderBox : Box
     public override void Draw(DrawContext c, XRect r)
     {
         base.Draw(c, r);
+        Edges(c, r);
+    }
+
+    /// <summary>ページをまたぐときはページごとの部分を囲む。</summary>
+    public override bool DrawPart(DrawContext c, XRect r)
+    {
+        var more = Child?.DrawPart(c, r) ?? false;
+        Edges(c, r);
+        return more;
+    }
+
+    private void Edges(DrawContext c, XRect r)
+    {
         void line(double w, double x1, double y1, double x2, double y2)
         {
             if (w > 0) c.G.DrawLine(new XPen(Color.ToX(), w), x1, y1, x2, y2);
@@ -143,21 +167,36 @@ internal sealed class RowBox : Box
     }
 }
 
-/// <summary>縦積み。各項目を測った高さで上から並べる。</summary>
+/// <summary>縦積み。各項目を測った高さで上から並べる。入らない項目は分けて続きを次のページへ送る。</summary>
 internal sealed class ColumnBox : Box
 {
     public readonly List<Box> Items = new();
+    private int _next; // 前のページで描き終えた項目の数
 
     public override XSize Measure(DrawContext c, double w, double h)
     {
-        var sizes = Items.Select(i => i.Measure(c, w, h)).ToList();
+        var sizes = Items.Skip(_next).Select(i => i.Measure(c, w, h)).ToList();
         return new XSize(sizes.Select(s => s.Width).DefaultIfEmpty(0).Max(), sizes.Sum(s => s.Height));
+    }
+
+    public override bool DrawPart(DrawContext c, XRect r)
+    {
+        for (var y = r.Y; _next < Items.Count; _next++)
+        {
+            var i = Items[_next];
+            var h = i.Measure(c, r.Width, r.Bottom - y).Height;
+            if (y + h <= r.Bottom + 0.01) i.Draw(c, new XRect(r.X, y, r.Width, h));
+            else if (i.DrawPart(c, new XRect(r.X, y, r.Width, r.Bottom - y))) return true;
+            y += h;
+        }
+
+        return false;
     }
 
     public override void Draw(DrawContext c, XRect r)
     {
         var y = r.Y;
-        foreach (var i in Items)
+        foreach (var i in Items.Skip(_next))
         {
             var h = i.Measure(c, r.Width, r.Bottom - y).Height;
             i.Draw(c, new XRect(r.X, y, r.Width, h));
@@ -184,6 +223,7 @@ internal sealed class TextBox : Box
     public readonly List<TextSpan> Spans = new();
     public int MaxLines = int.MaxValue;
     public string Ellipsis = "…";
+    private int _first; // 前のページで描いた行の数
 
     private sealed class Line
     {
@@ -244,14 +284,26 @@ internal sealed class TextBox : Box
 
     public override XSize Measure(DrawContext c, double w, double h)
     {
-        var lines = Layout(c, w);
+        var lines = Layout(c, w).Skip(_first).ToList();
         return new XSize(Math.Min(w, lines.Max(l => l.Width)), lines.Sum(l => l.Height));
     }
 
-    public override void Draw(DrawContext c, XRect r)
+    public override void Draw(DrawContext c, XRect r) => DrawLines(c, r, Layout(c, r.Width), int.MaxValue);
+
+    /// <summary>入る行だけ描く（少なくとも1行）。</summary>
+    public override bool DrawPart(DrawContext c, XRect r)
+    {
+        var lines = Layout(c, r.Width);
+        var n = 1;
+        for (var h = lines[_first].Height; _first + n < lines.Count && (h += lines[_first + n].Height) <= r.Height + 0.01; n++) { }
+        DrawLines(c, r, lines, n);
+        return (_first += n) < lines.Count;
+    }
+
+    private void DrawLines(DrawContext c, XRect r, List<Line> lines, int count)
     {
         var y = r.Y;
-        foreach (var line in Layout(c, r.Width))
+        foreach (var line in lines.Skip(_first).Take(count))
         {
             var x = r.X;
             foreach (var (text, span, font) in line.Runs)
@@ -265,19 +317,19 @@ internal sealed class TextBox : Box
     }
 }
 
-/// <summary>1ページ分（寸法・余白・ヘッダー・本文・フッター）。</summary>
+/// <summary>1ページ分（寸法・余白・ヘッダー・本文・フッター）。本文が入りきらなければ Draw が true を返し、同じ設定の次のページに続きを描く。</summary>
 internal sealed class PageBox
 {
     public double Width = 595.28, Height = 841.89, Left, Top, Right, Bottom;
     public readonly Box Header = new(), Content = new(), Footer = new();
 
-    public void Draw(DrawContext c)
+    public bool Draw(DrawContext c)
     {
         var area = new XRect(Left, Top, Math.Max(0, Width - Left - Right), Math.Max(0, Height - Top - Bottom));
         var hh = Header.Measure(c, area.Width, area.Height).Height;
         var fh = Footer.Measure(c, area.Width, area.Height).Height;
         Header.Draw(c, new XRect(area.X, area.Y, area.Width, hh));
         Footer.Draw(c, new XRect(area.X, area.Bottom - fh, area.Width, fh));
-        Content.Draw(c, new XRect(area.X, area.Y + hh, area.Width, Math.Max(0, area.Height - hh - fh)));
+        return Content.DrawPart(c, new XRect(area.X, area.Y + hh, area.Width, Math.Max(0, area.Height - hh - fh)));
     }
 }

@@ -6,7 +6,7 @@ using QuestPDF.Infrastructure;
 
 namespace QuestPDF.Fluent;
 
-/// <summary>ページの設定。ページは自動では分割しない（1回の Page 呼び出しが1ページ）。</summary>
+/// <summary>ページの設定。本文が入りきらなければ同じ設定のページが続く。</summary>
 public sealed class PageDescriptor
 {
     internal readonly PageBox Box = new();
@@ -207,19 +207,31 @@ public static class GenerateExtensions
     public static void GeneratePdf(this IDocument document, string filePath)
     {
         JapaneseFontResolver.Install();
+        // 続きのページも数えるため、一度描いて総ページ数を知ってから描き直す。
+        int total;
+        using (var draft = Render(document, 0)) total = draft.PageCount;
+        using var pdf = Render(document, total);
+        pdf.Save(filePath);
+    }
+
+    private static PdfDocument Render(IDocument document, int total)
+    {
         var container = new DocumentContainer();
         document.Compose(container);
-        using var pdf = new PdfDocument();
-        for (var i = 0; i < container.Pages.Count; i++)
+        var pdf = new PdfDocument();
+        foreach (var box in container.Pages)
         {
-            var box = container.Pages[i];
-            var page = pdf.AddPage();
-            page.Width = XUnit.FromPoint(box.Width);
-            page.Height = XUnit.FromPoint(box.Height);
-            using var g = XGraphics.FromPdfPage(page);
-            box.Draw(new DrawContext(g, i + 1, container.Pages.Count));
+            bool more;
+            do
+            {
+                var page = pdf.AddPage();
+                page.Width = XUnit.FromPoint(box.Width);
+                page.Height = XUnit.FromPoint(box.Height);
+                using var g = XGraphics.FromPdfPage(page);
+                more = box.Draw(new DrawContext(g, pdf.PageCount, total));
+            } while (more);
         }
 
-        pdf.Save(filePath);
+        return pdf;
     }
 }

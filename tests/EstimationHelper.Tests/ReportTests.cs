@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
 using EstimationHelper.Licensing;
 using EstimationHelper.Reports;
 using PdfSharp.Pdf.IO;
@@ -135,5 +137,28 @@ public class ReportTests
         new BudgetPdfDocument(data).GeneratePdf(budget);
         using (var pdf = PdfReader.Open(budget, PdfDocumentOpenMode.Import))
             Assert.Equal(BudgetPdfDocument.SectionPageCounts(data).Sum(), pdf.PageCount);
+    }
+
+    [Fact]
+    public void Pdf_LongConditions_ContinueOnNextPages_AndBookmarksStayRight()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        Seed(repo);
+        var root = repo.GetRoots().Single();
+        root.ConditionsText = string.Join("\n", Enumerable.Range(1, 140).Select(i => $"第{i}条 本工事の条件"));
+        repo.Update(root);
+        var data = EstimateReportBuilder.Build(repo, root.Id);
+
+        var path = Path.Combine(db.Folder, "estimate.pdf");
+        new EstimatePdfDocument(data).GeneratePdf(path);
+        Assert.True(PdfBookmarkWriter.TryAddBookmarks(path, data));
+        using var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var sections = pdf.PageCount - EstimatePdfDocument.SectionPageCounts(data).Sum();
+        Assert.True(sections > 3); // 表紙の後に条件書が複数ページ
+        using var text = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 })!;
+        var clauses = Regex.Matches(text.StandardOutput.ReadToEnd(), @"第(\d+)条").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value));
+        Assert.Equal(Enumerable.Range(1, 140), clauses); // 最後の条まで、各条1回ずつ
+        Assert.Equal(new[] { ("表紙", 0), ("見積条件書", 1), ("総括表", sections) }, pdf.Outlines.Select(o => (o.Title, pdf.Pages.Cast<object>().ToList().IndexOf(o.DestinationPage))));
     }
 }
