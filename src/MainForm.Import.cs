@@ -14,14 +14,8 @@ public partial class MainForm
     {
         var path = AskOpenPath("見積ファイル (*.u1est;*.estj)|*.u1est;*.estj");
         if (path == null) return;
-        EstimatePackage package;
-        try { package = EstimatePackageService.Read(path); }
-        catch (Exception ex) { ShowImportError(ex); return; }
-
-        using var dlg = new EstimateImportForm(package);
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
         EstimateImportResult result;
-        try { result = EstimatePackageService.Import(package, dlg.ApplyPageSettings, dlg.ApplyCustomer); }
+        try { result = EstimatePackageService.Import(path); }
         catch (Exception ex) { ShowImportError(ex); return; }
 
         var id = string.IsNullOrEmpty(result.EstimateId) ? "(なし)" : result.EstimateId;
