@@ -7,7 +7,7 @@ using Krypton.Workspace;
 
 namespace Krypton.Docking;
 
-public enum DockingEdge { Left, Right, Top, Bottom }
+public enum DockingEdge { Left, Right }
 
 public enum DockingLocation { None, Docked }
 
@@ -67,50 +67,29 @@ public sealed class AutoHiddenGroupEventArgs : EventArgs
     public KryptonAutoHiddenGroup AutoHiddenGroupControl { get; }
 }
 
-/// <summary>ホストの端に置く置き場所。内側の縁をつまんで幅 (高さ) を変えられる。</summary>
+/// <summary>ホストの右端に置く置き場所 (プログラムは右端にだけ置く)。左の縁をつまんで幅を変えられる。</summary>
 public class KryptonDockspace : Control
 {
     private const int Grip = 5;
-    private Point _dragStart;
-    private Size _sizeStart;
+    private int _dragStart;
+    private int _widthStart;
     private bool _dragging;
 
-    internal KryptonDockspace(DockingEdge edge)
+    internal KryptonDockspace()
     {
-        Edge = edge;
-        Dock = edge switch
-        {
-            DockingEdge.Left => DockStyle.Left,
-            DockingEdge.Top => DockStyle.Top,
-            DockingEdge.Bottom => DockStyle.Bottom,
-            _ => DockStyle.Right,
-        };
-        if (Vertical) Width = 250; else Height = 200;
+        Dock = DockStyle.Right;
+        Width = 250;
         Controls.Add(Cell);
     }
 
-    internal DockingEdge Edge { get; }
     internal KryptonWorkspaceCell Cell { get; } = new();
-    private bool Vertical => Edge is DockingEdge.Left or DockingEdge.Right;
 
-    private Rectangle GripRect => Edge switch
-    {
-        DockingEdge.Right => new(0, 0, Grip, Height),
-        DockingEdge.Left => new(Width - Grip, 0, Grip, Height),
-        DockingEdge.Bottom => new(0, 0, Width, Grip),
-        _ => new(0, Height - Grip, Width, Grip),
-    };
+    private Rectangle GripRect => new(0, 0, Grip, Height);
 
     protected override void OnResize(EventArgs e)
     {
         base.OnResize(e);
-        Cell.Bounds = Edge switch
-        {
-            DockingEdge.Right => new(Grip, 0, Width - Grip, Height),
-            DockingEdge.Left => new(0, 0, Width - Grip, Height),
-            DockingEdge.Bottom => new(0, Grip, Width, Height - Grip),
-            _ => new(0, 0, Width, Height - Grip),
-        };
+        Cell.Bounds = new(Grip, 0, Width - Grip, Height);
     }
 
     protected override void OnMouseDown(MouseEventArgs e)
@@ -118,26 +97,16 @@ public class KryptonDockspace : Control
         base.OnMouseDown(e);
         if (!GripRect.Contains(e.Location)) return;
         _dragging = true;
-        _dragStart = Cursor.Position;
-        _sizeStart = Size;
+        _dragStart = Cursor.Position.X;
+        _widthStart = Width;
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
-        Cursor = _dragging || GripRect.Contains(e.Location) ? (Vertical ? Cursors.SizeWE : Cursors.SizeNS) : Cursors.Default;
+        Cursor = _dragging || GripRect.Contains(e.Location) ? Cursors.SizeWE : Cursors.Default;
         if (!_dragging || Parent is null) return;
-        var dx = Cursor.Position.X - _dragStart.X;
-        var dy = Cursor.Position.Y - _dragStart.Y;
-        var size = Edge switch
-        {
-            DockingEdge.Right => _sizeStart.Width - dx,
-            DockingEdge.Left => _sizeStart.Width + dx,
-            DockingEdge.Bottom => _sizeStart.Height - dy,
-            _ => _sizeStart.Height + dy,
-        };
-        size = Math.Max(60, Math.Min(size, (Vertical ? Parent.Width : Parent.Height) - 60));
-        if (Vertical) Width = size; else Height = size;
+        Width = Math.Max(60, Math.Min(_widthStart - (Cursor.Position.X - _dragStart), Parent.Width - 60));
     }
 
     protected override void OnMouseUp(MouseEventArgs e)
@@ -171,11 +140,11 @@ public class KryptonDockingManager : System.ComponentModel.Component, IDockingEl
     /// <summary>切り離しは無いので何もしない。</summary>
     public void ManageFloating(Form form) { }
 
-    public void AddDockspace(string path, DockingEdge edge, KryptonPage[] pages) => NewSpace(edge, pages);
+    public void AddDockspace(string path, DockingEdge edge, KryptonPage[] pages) => NewSpace(pages);
 
-    private KryptonDockspace NewSpace(DockingEdge edge, IEnumerable<KryptonPage> pages)
+    private KryptonDockspace NewSpace(IEnumerable<KryptonPage> pages)
     {
-        var space = new KryptonDockspace(edge);
+        var space = new KryptonDockspace();
         foreach (var page in pages)
         {
             Detach(page);
@@ -238,15 +207,14 @@ public class KryptonDockingManager : System.ComponentModel.Component, IDockingEl
     {
         if (!_known.TryGetValue(uniqueName, out var page) || page.Parent is KryptonWorkspaceCell) return;
         if (_spaces.Count > 0) _spaces[0].Cell.Pages.Add(page);
-        else NewSpace(DockingEdge.Right, [page]);
+        else NewSpace([page]);
     }
 
     /// <summary>配置を XML で書く。ページは &lt;KP UN="名前" V="True|False"/&gt;。</summary>
     public void SaveConfigToStream(Stream stream, Encoding encoding)
     {
         var root = new XElement("KD", _spaces.Select(s => new XElement("DS",
-            new XAttribute("E", s.Edge),
-            new XAttribute("S", s.Edge is DockingEdge.Left or DockingEdge.Right ? s.Width : s.Height),
+            new XAttribute("S", s.Width),
             new XAttribute("SEL", s.Cell.SelectedPage?.UniqueName ?? ""),
             s.Cell.Pages.Select(p => new XElement("KP", new XAttribute("UN", p.UniqueName), new XAttribute("V", p.Showing ? "True" : "False"))))));
         using var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding, Indent = true });
@@ -262,12 +230,8 @@ public class KryptonDockingManager : System.ComponentModel.Component, IDockingEl
                 .Select(k => (Page: _known.TryGetValue((string?)k.Attribute("UN") ?? "", out var p) ? p : null, Show: (string?)k.Attribute("V") == "True"))
                 .Where(x => x.Page is not null).ToList();
             if (entries.Count == 0) continue;
-            var space = NewSpace((DockingEdge)Enum.Parse(typeof(DockingEdge), (string)ds.Attribute("E")!), entries.Select(x => x.Page!));
-            if ((int?)ds.Attribute("S") is { } size)
-            {
-                if (space.Edge is DockingEdge.Left or DockingEdge.Right) space.Width = size;
-                else space.Height = size;
-            }
+            var space = NewSpace(entries.Select(x => x.Page!));
+            if ((int?)ds.Attribute("S") is { } size) space.Width = size;
             foreach (var (page, show) in entries) page!.Showing = show;
             space.Cell.SelectedPage = space.Cell.Pages.FirstOrDefault(p => p.UniqueName == (string?)ds.Attribute("SEL"));
         }

@@ -18,7 +18,7 @@ public class KryptonPage : Panel
 }
 
 /// <summary>つまみの大きさのそろえ方 (値を持つだけ)。</summary>
-public enum BarItemSizing { Individual, SameHeight, SameWidth, SameWidthAndHeight }
+public enum BarItemSizing { SameWidthAndHeight }
 
 /// <summary>セルのページ一覧。追加・削除をセルに知らせる。</summary>
 public sealed class KryptonPageCollection : Collection<KryptonPage>

@@ -5,11 +5,11 @@ using Krypton.Toolkit;
 
 namespace Krypton.Ribbon;
 
-public enum QATLocation { Hidden, Above, Below }
+public enum QATLocation { Hidden, Above }
 
 public enum GroupButtonType { Push, DropDown }
 
-public enum GroupItemSize { Small, Medium, Large }
+public enum GroupItemSize { Small, Large }
 
 /// <summary>タブ・グループ・項目の一覧。中身が変わると持ち主に知らせる。</summary>
 public sealed class RibbonCollection<T> : Collection<T>

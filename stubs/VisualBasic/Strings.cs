@@ -7,7 +7,6 @@ namespace Microsoft.VisualBasic;
 [Flags]
 public enum VbStrConv
 {
-    None = 0,
     Uppercase = 1,
     Lowercase = 2,
     Wide = 4,

@@ -49,7 +49,7 @@ namespace Windows.Services.Store
 
 namespace Windows.ApplicationModel
 {
-    public enum PackageSignatureKind { None, Developer, Enterprise, Store, System }
+    public enum PackageSignatureKind { None, Store }
 
     public sealed class Package
     {
