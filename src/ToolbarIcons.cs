@@ -1,24 +1,12 @@
-using System.Reflection;
-
 namespace EstimationHelper;
 
 /// <summary>
-/// リボン・ツールバーのアイコン。埋め込みの PNG を名前で探し、無ければ透明の空白画像を返す。
+/// リボン・ツールバーのアイコン。アイコンの画像は持たないので、透明の空白画像を返す。
 /// </summary>
 public static class ToolbarIcons
 {
-    /// <summary>名前（拡張子なし・ありのどちらでも）のアイコンを、指定の大きさで返す。</summary>
-    public static Image LoadRibbon(string name, int size)
-    {
-        var file = name.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? name : name + ".png";
-        var asm = Assembly.GetExecutingAssembly();
-        var resource = asm.GetManifestResourceNames()
-            .FirstOrDefault(r => r.EndsWith("." + file, StringComparison.OrdinalIgnoreCase));
-        if (resource is null) return BlankRibbon(size);
-        using var stream = asm.GetManifestResourceStream(resource);
-        using var source = Image.FromStream(stream!);
-        return new Bitmap(source, size, size);
-    }
+    /// <summary>名前のアイコン。画像を持たないので、指定の大きさの空白画像を返す。</summary>
+    public static Image LoadRibbon(string name, int size) => BlankRibbon(size);
 
     /// <summary>透明の空白画像（アイコンの無いボタンの幅合わせ用）。</summary>
     public static Image BlankRibbon(int size) => new Bitmap(size, size);
