@@ -6,7 +6,7 @@ namespace EstimationHelper;
 public sealed class DatabaseCopyTargetDialog : Form
 {
     private readonly ListBox _list = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
-    private readonly Button _ok = new() { Text = "コピー先にする", Width = 120, Height = 32, DialogResult = DialogResult.OK, Enabled = false };
+    private readonly Button _ok = new() { Text = "コピー先にする", DialogResult = DialogResult.OK, Enabled = false };
 
     /// <summary>選んだコピー先のファイル。</summary>
     public string? SelectedPath => _list.SelectedItem as string;
@@ -21,9 +21,9 @@ public sealed class DatabaseCopyTargetDialog : Form
 
         var caption = new Label { Text = $"「{estimateName}」のコピー先のデータファイルを選んでください。", Dock = DockStyle.Top, Height = 30, Padding = new Padding(6, 8, 6, 0) };
         var browse = new Button { Text = "参照...", Width = 100, Height = 32 };
-        var cancel = new Button { Text = "キャンセル", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 46, Padding = new Padding(8) };
-        buttons.Controls.AddRange(new Control[] { cancel, _ok, browse });
+        var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel };
+        var buttons = PaneLayout.BottomButtons(_ok, cancel);
+        buttons.Controls.Add(browse);
         browse.Click += (_, _) => Browse();
         _list.SelectedIndexChanged += (_, _) => _ok.Enabled = _list.SelectedItem != null;
         _list.DoubleClick += (_, _) => { if (_list.SelectedItem != null) DialogResult = DialogResult.OK; };

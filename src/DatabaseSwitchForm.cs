@@ -27,17 +27,14 @@ public sealed class DatabaseSwitchForm : Form
         strip.Items.Add(ToolbarIcons.MakeButton("一覧から外す", "delete_row.png", RemoveSelected));
         ToolbarIcons.EqualizeButtonWidths(strip);
 
-        var ok = new Button { Text = "切り替え", Width = 100, Height = 32 };
-        var cancel = new Button { Text = "閉じる", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 46, Padding = new Padding(8) };
-        buttons.Controls.Add(cancel);
-        buttons.Controls.Add(ok);
+        var ok = new Button { Text = "切り替え" };
+        var cancel = new Button { Text = "閉じる", DialogResult = DialogResult.Cancel };
         ok.Click += (_, _) => SwitchToSelected();
         _list.DoubleClick += (_, _) => SwitchToSelected();
 
         Controls.Add(_list);
         Controls.Add(strip);
-        Controls.Add(buttons);
+        Controls.Add(PaneLayout.BottomButtons(ok, cancel));
         CancelButton = cancel;
         Reload(Database.CurrentPath);
     }

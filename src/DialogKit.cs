@@ -102,11 +102,9 @@ internal static class DialogKit
     /// </summary>
     public static Button AddButtons(Form f, params Button[] extra)
     {
-        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, MinimumSize = new Size(90, 28), AutoSize = true };
-        var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, MinimumSize = new Size(90, 28), AutoSize = true };
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 42, Padding = new Padding(6) };
-        bar.Controls.Add(cancel);
-        bar.Controls.Add(ok);
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+        var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel };
+        var bar = PaneLayout.BottomButtons(ok, cancel);
         foreach (var b in Enumerable.Reverse(extra)) bar.Controls.Add(b);
         f.Controls.Add(bar);
         f.AcceptButton = ok;

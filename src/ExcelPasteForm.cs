@@ -78,17 +78,14 @@ public sealed class ExcelPasteForm : Form
         top.Controls.Add(_chkHeader);
         top.Controls.Add(new Label { Text = "各列の上で項目を選んでください。黄色の単位は単位マスタにありません（そのまま取り込みます）。", AutoSize = true, Margin = new Padding(3, 6, 3, 0) });
 
-        var ok = new Button { Text = "追加", Width = 100, Height = 32 };
-        var cancel = new Button { Text = "キャンセル", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
+        var ok = new Button { Text = "追加" };
+        var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel };
         ok.Click += (_, _) => BuildResult();
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 46, Padding = new Padding(8) };
-        buttons.Controls.Add(cancel);
-        buttons.Controls.Add(ok);
 
         Controls.Add(_grid);
         Controls.Add(comboHost);
         Controls.Add(top);
-        Controls.Add(buttons);
+        Controls.Add(PaneLayout.BottomButtons(ok, cancel));
         AcceptButton = ok;
         CancelButton = cancel;
     }

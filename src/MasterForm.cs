@@ -226,14 +226,11 @@ public sealed class MasterForm : Form
                 layout.Controls.Add(new Label { Text = f.Title + ":", AutoSize = true, Anchor = AnchorStyles.Right });
                 layout.Controls.Add(box);
             }
-            var ok = new Button { Text = "OK", Width = 100, Height = 30 };
-            var cancel = new Button { Text = "キャンセル", Width = 100, Height = 30, DialogResult = DialogResult.Cancel };
-            var buttons = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(8) };
-            buttons.Controls.Add(cancel);
-            buttons.Controls.Add(ok);
+            var ok = new Button { Text = "OK" };
+            var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel };
             ok.Click += (_, _) => Accept();
             Controls.Add(layout);
-            Controls.Add(buttons);
+            Controls.Add(PaneLayout.BottomButtons(ok, cancel));
             AcceptButton = ok;
             CancelButton = cancel;
         }
@@ -290,16 +287,9 @@ public sealed class MasterForm : Form
                 Dock = DockStyle.Top, Height = 28, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0),
                 Text = $"追加 {rows.Count(r => r.Action == MasterCsvAction.Add)} 件 / 上書き {rows.Count(r => r.Action == MasterCsvAction.Update)} 件 / エラー {rows.Count(r => r.Action == MasterCsvAction.Error)} 件 (エラーの行は取り込みません)",
             };
-            var ok = new Button { Text = "取り込む", Width = 100, Height = 32, DialogResult = DialogResult.OK };
-            var cancel = new Button { Text = "キャンセル", Width = 100, Height = 32, DialogResult = DialogResult.Cancel };
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 46, Padding = new Padding(8) };
-            buttons.Controls.Add(cancel);
-            buttons.Controls.Add(ok);
             Controls.Add(grid);
             Controls.Add(summary);
-            Controls.Add(buttons);
-            AcceptButton = ok;
-            CancelButton = cancel;
+            DialogKit.AddButtons(this).Text = "取り込む";
         }
     }
 }

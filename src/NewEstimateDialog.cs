@@ -41,8 +41,8 @@ public sealed class NewEstimateDialog : Form
             layout.Controls.Add(box);
         }
 
-        var btnOk = new Button { Text = okText, Width = 100, Height = 32 };
-        var btnCancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, Width = 100, Height = 32 };
+        var btnOk = new Button { Text = okText };
+        var btnCancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel };
         btnOk.Click += (_, _) =>
         {
             if (requireName && EstimateName.Length == 0)
@@ -53,14 +53,11 @@ public sealed class NewEstimateDialog : Form
             }
             DialogResult = DialogResult.OK;
         };
-        var btnPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8), Height = 46 };
-        btnPanel.Controls.Add(btnCancel);
-        btnPanel.Controls.Add(btnOk);
 
         Controls.Add(layout);
         if (description is not null)
             Controls.Add(new Label { Text = description, AutoEllipsis = true, Dock = DockStyle.Top, Height = 30, Padding = new Padding(12, 10, 12, 0) });
-        Controls.Add(btnPanel);
+        Controls.Add(PaneLayout.BottomButtons(btnOk, btnCancel));
         AcceptButton = btnOk;
         CancelButton = btnCancel;
     }

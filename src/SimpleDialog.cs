@@ -24,21 +24,9 @@ public class SimpleDialog : Form
         StartPosition = FormStartPosition.CenterParent;
         AppIcon.Apply(this);
 
-        OkButton = new Button { Text = okText, DialogResult = DialogResult.OK, Width = 100, Height = 30 };
-        var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, Width = 100, Height = 30 };
-        var bottom = new FlowLayoutPanel
-        {
-            Dock = DockStyle.Bottom,
-            FlowDirection = FlowDirection.RightToLeft,
-            Padding = new Padding(8, 4, 8, 4),
-            Height = 44,
-        };
-        bottom.Controls.Add(cancel);
-        bottom.Controls.Add(OkButton);
         Controls.Add(Body);
-        Controls.Add(bottom);
-        AcceptButton = OkButton;
-        CancelButton = cancel;
+        OkButton = DialogKit.AddButtons(this);
+        OkButton.Text = okText;
     }
 
     protected void AddLabel(string text) =>
