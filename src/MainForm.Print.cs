@@ -16,14 +16,10 @@ public partial class MainForm : KryptonForm
     /// <summary>いまの見積の帳票データ。見積が開かれていない・作れないときは知らせて null。</summary>
     private EstimateReportData? BuildReportOrWarn()
     {
-        if (_currentEstimateId is not { } id)
-        {
-            CenteredMessage.Show("見積が開かれていません。見積を開いてから実行してください。", "見積なし", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return null;
-        }
+        if (CurrentRootOrWarn() is not { } root) return null;
         try
         {
-            return EstimateReportBuilder.Build(_repo, id);
+            return EstimateReportBuilder.Build(_repo, root.Id);
         }
         catch (Exception ex)
         {
@@ -79,12 +75,7 @@ public partial class MainForm : KryptonForm
     private bool EditCover(IWin32Window owner, out bool openPreview, bool showPreviewButton = false)
     {
         openPreview = false;
-        var root = _currentEstimateId is { } id ? _repo.GetRoots().FirstOrDefault(n => n.Id == id) : null;
-        if (root is null)
-        {
-            CenteredMessage.Show("見積が開かれていません。見積を開いてから実行してください。", "見積なし", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return false;
-        }
+        if (CurrentRootOrWarn() is not { } root) return false;
         using var dlg = new EstimateCoverForm(root, new CustomerRepository().GetAll(), EstimateSelectorForm.EditCustomerMaster, showPreviewButton);
         if (dlg.ShowDialog(owner) != DialogResult.OK || dlg.Result is null) return false;
         try
@@ -110,13 +101,9 @@ public partial class MainForm : KryptonForm
     private bool EditPageSettings(IWin32Window owner, out PageSettings? saved)
     {
         saved = null;
-        if (_currentEstimateId is not { } id)
-        {
-            CenteredMessage.Show("見積が開かれていません。見積を開いてから実行してください。", "見積なし", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return false;
-        }
+        if (CurrentRootOrWarn() is not { } root) return false;
         var repo = new PageSettingsRepository();
-        using var dlg = new PageSettingsForm(repo.GetOrDefault(id));
+        using var dlg = new PageSettingsForm(repo.GetOrDefault(root.Id));
         if (dlg.ShowDialog(owner) != DialogResult.OK) return false;
         repo.Save(dlg.Result);
         saved = dlg.Result;
