@@ -114,8 +114,7 @@ public partial class MainForm : KryptonForm
 
     private void OpenCoverLayout()
     {
-        var layout = ReadJsonSetting<CoverLayout>(EstimateReportBuilder.CoverLayoutKey) ?? CoverLayout.CreateDefault();
-        layout.Normalize();
+        var layout = EstimateReportBuilder.LoadCoverLayout();
         var grid = ReadJsonSetting<CoverGridSettings>(CoverGridKey) ?? new CoverGridSettings();
         grid.Normalize();
         using var dlg = new CoverLayoutForm(layout, grid);

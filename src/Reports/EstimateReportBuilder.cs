@@ -145,7 +145,7 @@ public static class EstimateReportBuilder
     }
 
     /// <summary>保存された表紙レイアウト。無い・壊れているときは既定の配置。</summary>
-    private static CoverLayout LoadCoverLayout()
+    internal static CoverLayout LoadCoverLayout()
     {
         try
         {
