@@ -1,5 +1,6 @@
 using EstimationHelper.Data;
 using EstimationHelper.Models;
+using EstimationHelper.Reports;
 
 namespace EstimationHelper;
 
@@ -68,7 +69,7 @@ public sealed class HierarchyTreeEditorForm : Form
     }
 
     private static string Label(EstimateNode n)
-        => $"[{NodePathFormatter.LevelNames[Math.Min(n.Level, 6)]}] {string.Join(" ", (n.Name ?? "").Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))}";
+        => $"[{NodePathFormatter.LevelNames[Math.Min(n.Level, 6)]}] {PdfBookmarkWriter.Flatten(n.Name)}";
 
     private void Fill(long? selectId)
     {

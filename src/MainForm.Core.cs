@@ -2,6 +2,7 @@ using System.ComponentModel;
 using EstimationHelper.Data;
 using EstimationHelper.Licensing;
 using EstimationHelper.Models;
+using EstimationHelper.Reports;
 using Krypton.Docking;
 using Krypton.Navigator;
 using Krypton.Ribbon;
@@ -313,8 +314,7 @@ public partial class MainForm : KryptonForm
     }
 
     /// <summary>改行を空白にして 1 行にする。</summary>
-    private static string FlattenLine(string text) =>
-        (text ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
+    private static string FlattenLine(string text) => PdfBookmarkWriter.Flatten(text);
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {

@@ -1,4 +1,5 @@
 using EstimationHelper.Models;
+using EstimationHelper.Reports;
 
 namespace EstimationHelper.Data;
 
@@ -13,10 +14,7 @@ public static class NodePathFormatter
     {
         var parts = new List<string>();
         for (EstimateNode? cur = n; cur is { ParentId: { } parentId }; cur = all.FirstOrDefault(x => x.Id == parentId))
-            parts.Insert(0, Flat(cur.Name));
-        return parts.Count == 0 ? Flat(n.Name) : string.Join(" > ", parts);
+            parts.Insert(0, PdfBookmarkWriter.Flatten(cur.Name));
+        return parts.Count == 0 ? PdfBookmarkWriter.Flatten(n.Name) : string.Join(" > ", parts);
     }
-
-    private static string Flat(string? name)
-        => string.Join(" ", (name ?? string.Empty).Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
 }

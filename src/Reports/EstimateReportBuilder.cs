@@ -32,7 +32,7 @@ public static class EstimateReportBuilder
         void addSection(EstimateNode parent, string number, string path)
         {
             var summary = parent.Id == rootId;
-            var name = Flat(parent.Name);
+            var name = PdfBookmarkWriter.Flatten(parent.Name);
             var section = new ReportSection
             {
                 Title = summary ? ps.SummarySectionTitle : string.Join(" ", new[] { number, name, ps.DetailSectionTitle }.Where(s => s.Length > 0)),
@@ -57,10 +57,10 @@ public static class EstimateReportBuilder
             section.Subtotal = items.Sum(r => r.Amount);
             section.ActualSubtotal = items.Sum(r => r.ActualAmount);
             sections.Add(section);
-            foreach (var (n, no) in next) addSection(n, no, path + " > " + Flat(n.Name));
+            foreach (var (n, no) in next) addSection(n, no, path + " > " + PdfBookmarkWriter.Flatten(n.Name));
         }
 
-        addSection(root, string.Empty, Flat(root.Name));
+        addSection(root, string.Empty, PdfBookmarkWriter.Flatten(root.Name));
 
         var company = AppSettings.GetCompanyInfo();
         var customer = root.CustomerId is { } cid ? new CustomerRepository().GetAll().FirstOrDefault(c => c.Id == cid) : null;
@@ -123,8 +123,6 @@ public static class EstimateReportBuilder
     }
 
     private static decimal? Nz(decimal v) => v == 0 ? null : v;
-
-    private static string Flat(string s) => (s ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ').Trim();
 
     /// <summary>番号の書式で n 番目の番号を作る（Ａ,Ｂ / １,２ / 1,2 / 1) / (1) / 空欄）。</summary>
     private static string FormatNumber(NumberingFormat format, int n)

@@ -83,5 +83,5 @@ public static class PdfBookmarkWriter
         return string.IsNullOrWhiteSpace(title) ? "(無題)" : title;
     }
 
-    private static string Flatten(string? s) => (s ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ').Trim();
+    internal static string Flatten(string? s) => (s ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ').Trim();
 }
