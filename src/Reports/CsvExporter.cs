@@ -1,4 +1,5 @@
 using System.Globalization;
+using EstimationHelper.Data;
 using EstimationHelper.Models;
 
 namespace EstimationHelper.Reports;
@@ -53,19 +54,13 @@ public static class CsvExporter
     /// <summary>木の順(親→子、SortOrder 順)の行と、その上位の名称パス。見積のルート行(Level 1)は含めない</summary>
     internal static IEnumerable<(EstimateNode Node, string Path)> TreeOrder(IReadOnlyList<EstimateNode> nodes)
     {
-        var ids = new HashSet<long>(nodes.Select(n => n.Id));
-        var children = nodes.ToLookup(n => n.ParentId is long p && ids.Contains(p) ? p : (long?)null);
-
-        IEnumerable<(EstimateNode, string)> Walk(long? parentId, string path)
+        var paths = new Dictionary<long, string>();
+        foreach (var n in EstimateCompareService.InTreeOrder(nodes))
         {
-            foreach (var n in children[parentId].OrderBy(n => n.SortOrder).ThenBy(n => n.Id))
-            {
-                if (n.Level > 1) yield return (n, path);
-                var childPath = n.Level <= 1 ? path : path.Length == 0 ? n.Name : path + " > " + n.Name;
-                foreach (var x in Walk(n.Id, childPath)) yield return x;
-            }
+            var path = n.ParentId is long p && paths.TryGetValue(p, out var parentPath) ? parentPath : string.Empty;
+            paths[n.Id] = n.Level <= 1 ? path : path.Length == 0 ? n.Name : path + " > " + n.Name;
+            if (n.Level > 1) yield return (n, path);
         }
-        return Walk(null, string.Empty);
     }
 
     internal static Encoding ShiftJis => Encoding.GetEncoding(932);
