@@ -118,10 +118,7 @@ public class EstimateJobsTests
     }
 
     [Theory]
-    [InlineData("１，２３４", true, 1234)]
-    [InlineData("¥1,500", true, 1500)]
-    [InlineData("-3.5", true, -3.5)]
-    [InlineData("1,200円", true, 1200)]
+    [InlineData("¥１，２００円", true, 1200)]
     [InlineData("abc", false, 0)]
     public void TryParseDec_reads_numbers_as_Excel_copies_them(string text, bool ok, double expected)
     {

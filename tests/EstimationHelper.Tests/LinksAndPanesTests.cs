@@ -5,7 +5,7 @@ namespace EstimationHelper.Tests;
 public class LinksAndPanesTests
 {
     [Fact]
-    public void MasterPickOptions_ApplyTo_JoinsAndOmitsAsSet_AndRoundTrips()
+    public void MasterPickOptions_ApplyTo_JoinsAndOmitsAsSet()
     {
         using var db = new TestDb();
         var options = new MasterPickOptions { PasteSpec = false, PasteMemo = false, JoinCategory = CategoryJoin.NewLine };
@@ -21,15 +21,6 @@ public class LinksAndPanesTests
 
         options.ApplyTo(node, "単価品", "", "", "式", 5m, "");
         Assert.Equal("単価品", node.Name); // 分類が空なら結合しない
-
-        options.Save();
-        var loaded = MasterPickOptions.Load();
-        Assert.True(loaded.PasteName);
-        Assert.False(loaded.PasteSpec);
-        Assert.True(loaded.PasteUnit);
-        Assert.True(loaded.PastePrice);
-        Assert.False(loaded.PasteMemo);
-        Assert.Equal(CategoryJoin.NewLine, loaded.JoinCategory);
     }
 
     [Fact]

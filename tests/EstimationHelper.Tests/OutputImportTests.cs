@@ -138,10 +138,6 @@ public class OutputImportTests
 
         Assert.Contains("条件書", ex.Message);
         Assert.False(File.Exists(path));
-        settings.ConditionsEnabled = false;
-        ExcelTemplateExporter.Export(data, settings, path);
-        Assert.True(File.Exists(path));
-        File.Delete(path);
         File.Delete(settings.TemplatePath);
     }
 

@@ -8,6 +8,17 @@ namespace EstimationHelper.Tests;
 /// </summary>
 public sealed class TestDb : IDisposable
 {
+    /// <summary>
+    /// テスト全体のデータフォルダ (LocalApplicationData) も一時フォルダにして、
+    /// 利用者のデータファイル・databases.txt・ライセンスを読み書きしない (Mono は XDG_DATA_HOME を見る)。
+    /// </summary>
+    static TestDb()
+    {
+        var home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eh_test_data");
+        if (Directory.Exists(home)) Directory.Delete(home, recursive: true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+    }
+
     private readonly string _previous = Database.CurrentPath;
 
     /// <summary>このテスト用の一時フォルダ（データファイルと、テストが作るファイルを置く）。</summary>

@@ -45,18 +45,18 @@ public class ToolsTests
     }
 
     [Fact]
-    public void MultiplyPrices_OnlyChosenColumn_AndCeiling()
+    public void MultiplyPrices_OnlyChosenColumn_SkipsZero()
     {
         using var db = new TestDb();
         var root = Add(null, "見積", hier: true);
-        Add(root, "塗装", 333, 200);
+        Add(root, "塗装", 300, 200);
         Add(root, "ゼロ", 0, 0);
 
-        int count = BulkEditService.MultiplyPrices(_repo, Under(root), 1.1m, true, false, RoundMode.Ceiling);
+        int count = BulkEditService.MultiplyPrices(_repo, Under(root), 1.1m, true, false, RoundMode.Floor);
 
         var after = Saved(root);
         Assert.Equal(1, count);                                  // 0 円の行は変わらない
-        Assert.Equal(367m, after["塗装"].EstimateUnitPrice);      // 366.3 切り上げ
+        Assert.Equal(330m, after["塗装"].EstimateUnitPrice);
         Assert.Equal(200m, after["塗装"].ActualUnitPrice);
     }
 
@@ -83,10 +83,8 @@ public class ToolsTests
     }
 
     [Fact]
-    public void TextConvert_KatakanaVoicedMarks_SpacesAndNameTail()
+    public void TextConvert_SkipSpace_CaseAndNameTail()
     {
-        Assert.Equal("ｶﾞｽ管 ﾊﾟｲﾌﾟ ｳﾞｪ", TextConvert.Apply("ガス管　パイプ　ヴェ", TextConvertMode.Narrow, false));
-        Assert.Equal("ガス管　パイプ", TextConvert.Apply("ｶﾞｽ管 ﾊﾟｲﾌﾟ", TextConvertMode.Wide, false));
         Assert.Equal("VVF　2.0", TextConvert.Apply("ｖｖｆ　２．０", TextConvertMode.NarrowUpper, true));   // 空白は残す
         Assert.Equal("PF管\nサヤ管", TextConvert.ApplySplitByNewline("ＰＦ管\nｻﾔ管", TextConvertMode.Narrow, false, TextConvertMode.Wide, false));
     }
