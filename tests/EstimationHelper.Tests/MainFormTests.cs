@@ -9,9 +9,7 @@ public class MainFormTests
     public void 新しい行に名称と数量2と単価1500を打つと金額と合計が3000になる()
     {
         using var db = new TestDb();
-        using var form = new MainForm();
-        form.Show();
-        Application.DoEvents();
+        using var form = Ui.ShowMain();
 
         var grid = FindGrid(form, "colName");
         var summary = FindGrid(form, "sColEst");
@@ -36,9 +34,7 @@ public class MainFormTests
     public void 経費行挿入の行は実行単位も_percent_になる()
     {
         using var db = new TestDb();
-        using var form = new MainForm();
-        form.Show();
-        Application.DoEvents();
+        using var form = Ui.ShowMain();
 
         Ui.Call(form, "InsertExpenseAbove");
 
@@ -52,9 +48,7 @@ public class MainFormTests
     {
         using var db = new TestDb();
         new MaterialRepository().Insert(new MaterialMaster { Name = "石膏ボード", Unit = "枚", UnitPrice = 800 });
-        using var form = new MainForm();
-        form.Show();
-        Application.DoEvents();
+        using var form = Ui.ShowMain();
         Ui.Call(form, "InsertFromMaster");
         Application.DoEvents();
 
@@ -67,6 +61,26 @@ public class MainFormTests
         var root = new NodeRepository().GetRoots().Single();
         var names = new NodeRepository().GetChildren(root.Id).OrderBy(n => n.SortOrder).ThenBy(n => n.Id).Select(n => n.Name);
         Assert.Equal(new[] { "石膏ボード", "手入力の行" }, names);
+        form.Close();
+    }
+
+    [Fact]
+    public void 新規見積は件名が空なら作らず知らせる()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        string? caption = null;
+        Ui.OnNextDialog(dialog =>
+        {
+            Ui.OnNextDialog(message => { caption = message.Text; message.Close(); });
+            Ui.Click(dialog, "作成");
+            dialog.Close();
+        });
+
+        Ui.Call(form, "CreateNewEstimate");
+
+        Assert.Equal("新規見積", caption);
+        Assert.Single(new NodeRepository().GetRoots());
         form.Close();
     }
 
@@ -98,6 +112,29 @@ internal static class Ui
     {
         All<Button>(parent).First(b => b.Text == text).PerformClick();
         Application.DoEvents();
+    }
+
+    /// <summary>主画面を開く（一時データファイルの見積が開く）。</summary>
+    public static MainForm ShowMain()
+    {
+        var form = new MainForm();
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    /// <summary>次に開くモーダルの画面 (ダイアログ・メッセージ) を <paramref name="act"/> で操作する。閉じるのも act の役目。</summary>
+    public static void OnNextDialog(Action<Form> act)
+    {
+        var before = Application.OpenForms.Cast<Form>().ToList();
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f)) is not { } dialog) return;
+            timer.Dispose();
+            act(dialog);
+        };
+        timer.Start();
     }
 
     public static object? Call(object target, string method, params object[] args) =>
