@@ -48,6 +48,14 @@ public class ReportTests
         repo.Save(ps);
     }
 
+    /// <summary>見積書の PDF を書き出し、ページごとの文字 (pdftotext) を返す。</summary>
+    private static string[] PdfPages(EstimateReportData data, string path)
+    {
+        new EstimatePdfDocument(data).GeneratePdf(path);
+        using var text = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 })!;
+        return text.StandardOutput.ReadToEnd().Split('\f');
+    }
+
     [Fact]
     public void Build_SummaryAndDetails_MatchTheRows()
     {
@@ -97,18 +105,70 @@ public class ReportTests
     }
 
     [Fact]
-    public void CoverLayout_IsReadFromSettings_AndBrokenJsonFallsBackToDefault()
+    public void CoverLayout_SavedInSettings_ReachesTheCover_AndBrokenJsonFallsBackToDefault()
     {
         using var db = new TestDb();
         var repo = new NodeRepository();
         var root = Seed(repo);
         var layout = CoverLayout.CreateDefault();
-        layout.Find(CoverLayout.Keys.Title)!.Label = "御 見 積 書";
+        layout.Find(CoverLayout.Keys.Title)!.Label = "御見積書（控）";
+        layout.Find(CoverLayout.Keys.EstimateName)!.Visible = false;
         AppSettings.SetString(EstimateReportBuilder.CoverLayoutKey, System.Text.Json.JsonSerializer.Serialize(layout));
-        Assert.Equal("御 見 積 書", EstimateReportBuilder.Build(repo, root).CoverLayout.Find(CoverLayout.Keys.Title)!.Label);
+        var cover = PdfPages(EstimateReportBuilder.Build(repo, root), Path.Combine(db.Folder, "cover.pdf"))[0];
+        Assert.Contains("御見積書（控）", cover);
+        Assert.DoesNotContain("テスト工事", cover); // 件名を隠した
 
         AppSettings.SetString(EstimateReportBuilder.CoverLayoutKey, "{壊れた");
         Assert.Equal(CoverLayout.CreateDefault().Find(CoverLayout.Keys.Title)!.Label, EstimateReportBuilder.Build(repo, root).CoverLayout.Find(CoverLayout.Keys.Title)!.Label);
+    }
+
+    [Fact]
+    public void CoverInfo_SavedOnTheRoot_ReachesTheCover()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        Seed(repo);
+        var root = repo.GetRoots().Single();
+        root.CustomerId = new CustomerRepository().Insert(new Customer { Name = "山田建設株式会社" });
+        (root.EstimateId, root.ProjectLocation, root.IssueDate, root.CoverValidityText, root.CoverRemarks) = ("MH-0042", "横浜市中区本町1-2", "2026-04-01", "発行日より60日間", "足場の運搬費を含む");
+        repo.Update(root); // EstimateCoverForm の保存と同じく見積の最上位へ
+        var cover = PdfPages(EstimateReportBuilder.Build(repo, root.Id), Path.Combine(db.Folder, "cover.pdf"))[0];
+        foreach (var s in new[] { "山田建設株式会社", "MH-0042", "横浜市中区本町1-2", "2026年4月1日", "発行日より60日間", "足場の運搬費を含む", "¥ 292,600-" })
+            Assert.Contains(s, cover);
+    }
+
+    [Fact]
+    public void PageSettings_HideAmount_TakesTheAmountsOffThePdf()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Seed(repo);
+        var path = Path.Combine(db.Folder, "estimate.pdf");
+        Assert.Contains("292,600", string.Concat(PdfPages(EstimateReportBuilder.Build(repo, root), path)));
+
+        SavePageSettings(root, ps => ps.HideAmount = true); // ページ設定の「金額を印刷しない」
+        var text = string.Concat(PdfPages(EstimateReportBuilder.Build(repo, root), path));
+        foreach (var amount in new[] { "292,600", "266,000", "26,600" }) Assert.DoesNotContain(amount, text); // 合計・消費税・表紙の金額
+        Assert.Contains("3,000", text); // 単価は残る
+    }
+
+    [Fact]
+    public void License_WrongOrEmptyKey_IsRefused_AndNoLicenseFileIsWritten()
+    {
+        using var db = new TestDb();
+        var store = new KeyLicenseStore(); // LicenseKeyDialog の OK が呼ぶ保存先
+        Assert.False(store.Apply("EH01-0001-0000-0000")); // 形は合うが検査の桁が違う
+        Assert.False(store.Apply(""));
+        Assert.False(store.IsPurchased);
+        Assert.False(File.Exists(KeyLicenseStore.FilePath));
+    }
+
+    [Fact]
+    public void License_FullArgument_StaysFree()
+    {
+        using var db = new TestDb();
+        LicenseService.Initialize(new[] { "--full" });
+        Assert.Equal((true, "無料版"), (LicenseService.IsTrial, LicenseService.EditionName));
     }
 
     [Fact]
@@ -151,13 +211,12 @@ public class ReportTests
         var data = EstimateReportBuilder.Build(repo, root.Id);
 
         var path = Path.Combine(db.Folder, "estimate.pdf");
-        new EstimatePdfDocument(data).GeneratePdf(path);
+        var text = string.Concat(PdfPages(data, path));
         Assert.True(PdfBookmarkWriter.TryAddBookmarks(path, data));
         using var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         var sections = pdf.PageCount - EstimatePdfDocument.SectionPageCounts(data).Sum();
         Assert.True(sections > 3); // 表紙の後に条件書が複数ページ
-        using var text = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 })!;
-        var clauses = Regex.Matches(text.StandardOutput.ReadToEnd(), @"第(\d+)条").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value));
+        var clauses = Regex.Matches(text, @"第(\d+)条").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value));
         Assert.Equal(Enumerable.Range(1, 140), clauses); // 最後の条まで、各条1回ずつ
         Assert.Equal(new[] { ("表紙", 0), ("見積条件書", 1), ("総括表", sections) }, pdf.Outlines.Select(o => (o.Title, pdf.Pages.Cast<object>().ToList().IndexOf(o.DestinationPage))));
     }
