@@ -84,6 +84,77 @@ public class LinksAndPanesTests
         Assert.Contains("リンク元をリンク先にはできません", reason);
     }
 
+    [Fact]
+    public void LinkTreeEditor_DropRowOnSource_SavesLink()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Insert(repo, new EstimateNode { Level = 1, Name = "見積", IsHierarchy = true });
+        var source = Insert(repo, new EstimateNode { ParentId = root.Id, Level = 2, SortOrder = 0, Name = "PF管", Quantity = 5 });
+        var target = Insert(repo, new EstimateNode { ParentId = root.Id, Level = 2, SortOrder = 1, Name = "別の行" });
+        using var form = Ui.ShowMain();
+        Ui.OnNextDialog(dialog =>
+        {
+            var tree = Ui.All<TreeView>(dialog).Single();
+            var rows = Ui.All<ListView>(dialog).Single().Items.Cast<ListViewItem>().Select(i => (EstimateNode)i.Tag).ToList();
+            Ui.Call(dialog, "DropOnTree", rows[0], null!); // 空いた所へ落としてリンク元に
+            Ui.Call(dialog, "DropOnTree", rows[1], tree.Nodes[0]);
+            Ui.Click(dialog, "保存");
+        });
+
+        Ui.Call(form, "OpenLinkTreeEditor", Type.Missing);
+
+        var saved = repo.GetAll().Single(n => n.Id == target.Id);
+        Assert.Equal((source.Id, LinkFields.All, 5m), (saved.LinkSourceId, saved.LinkFields, saved.Quantity));
+        form.Close();
+    }
+
+    [Fact]
+    public void LinkList_ShowsSourceAndTargetOfEachLink()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        var root = Insert(repo, new EstimateNode { Level = 1, Name = "見積", IsHierarchy = true });
+        var level = Insert(repo, new EstimateNode { ParentId = root.Id, Level = 2, Name = "電気", IsHierarchy = true });
+        var source = Insert(repo, new EstimateNode { ParentId = root.Id, Level = 2, SortOrder = 1, Name = "PF管" });
+        var target = Insert(repo, new EstimateNode { ParentId = level.Id, Level = 3, Name = "配管" });
+        repo.SetLink(target.Id, source.Id, LinkFields.Quantity);
+        using var form = Ui.ShowMain();
+        string[]? shown = null;
+        Ui.OnNextDialog(dialog =>
+        {
+            var row = Ui.All<DataGridView>(dialog).Single().Rows.Cast<DataGridViewRow>().Single();
+            shown = row.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray();
+            dialog.Close();
+        });
+
+        Ui.Call(form, "OpenLinkList");
+
+        Assert.Equal(new[] { "PF管", "電気 > 配管", LinkFieldCatalog.Describe(LinkFields.Quantity) }, shown);
+        form.Close();
+    }
+
+    [Fact]
+    public void DockLayout_SavedAtClose_RestoredAtStart_AndReset()
+    {
+        using var db = new TestDb();
+        bool Showing<T>(Form f) where T : Control => Ui.All<T>(f).Single().Visible;
+        using (var first = Ui.ShowMain())
+        {
+            Ui.Call(first, "InsertFromEstimateReference"); // 見積から追加のパネルを開く
+            first.Close();
+        }
+
+        using var form = Ui.ShowMain();
+        Assert.True(Showing<EstimateReferenceView>(form));
+        Assert.False(Showing<MasterPickerView>(form));
+
+        Ui.Call(form, "ResetDockingLayout"); // パネルの配置を戻す
+        Assert.True(Showing<MasterPickerView>(form));
+        Assert.Null(OptionsSettings.GetDockingLayout());
+        form.Close();
+    }
+
     private static EstimateNode Insert(NodeRepository repo, EstimateNode node)
     {
         repo.Insert(node);

@@ -1,6 +1,6 @@
 namespace EstimationHelper.Tests;
 
-/// <summary>マスタ管理の取込 (CSV / Excel の表) と並べ替え。</summary>
+/// <summary>マスタ管理の追加・編集・削除、取込 (CSV / Excel の表) と並べ替え。</summary>
 public class MasterTests
 {
     private static List<List<string>> Csv(string text) => CsvReader.ReadCsv(text);
@@ -50,5 +50,38 @@ public class MasterTests
 
         table.SaveOrder(new[] { (before[1].Id, 1), (before[0].Id, 2) });
         Assert.Equal(new[] { "佐藤建設", "山田工務店" }, new CustomerRepository().GetAll().Select(c => c.Name));
+    }
+
+    [Fact]
+    public void UnitPrices_AddEditDelete_ThroughTable()
+    {
+        using var db = new TestDb();
+        var table = MasterTable.UnitPrices();
+        var kept = new UnitPriceMaster { Name = "足場", UnitPrice = 1200, SortOrder = 1 };
+        var dropped = new UnitPriceMaster { Name = "養生", UnitPrice = 300, SortOrder = 2 };
+        table.Insert(kept);
+        table.Insert(dropped);
+
+        kept.Name = "枠組足場";
+        kept.UnitPrice = 1500;
+        table.Update(kept);
+        table.DeleteMany(new[] { dropped.Id });
+
+        var left = Assert.Single(table.Load().Cast<UnitPriceMaster>());
+        Assert.Equal((kept.Id, "枠組足場", 1500m), (left.Id, left.Name, left.UnitPrice));
+    }
+
+    [Fact]
+    public void CsvFile_ReadsShiftJisAndUtf8WithBom()
+    {
+        using var db = new TestDb();
+        const string text = "名称,単位\n鉄筋,ｔ\n";
+        var sjis = Path.Combine(db.Folder, "sjis.csv");
+        var bom = Path.Combine(db.Folder, "bom.csv");
+        File.WriteAllBytes(sjis, Encoding.GetEncoding(932).GetBytes(text));
+        File.WriteAllText(bom, text, new UTF8Encoding(true));
+
+        Assert.Equal(text, CsvReader.ReadFileText(sjis));
+        Assert.Equal(text, CsvReader.ReadFileText(bom));
     }
 }
