@@ -1,6 +1,8 @@
+using System.Windows.Forms;
+
 namespace EstimationHelper.Tests;
 
-/// <summary>見積の比較・検索と置換・階層のツリー編集・Excel 貼り付けの数の読み取り。</summary>
+/// <summary>編集タブの階層と行の操作、見積の比較・検索と置換・階層のツリー編集・Excel 貼り付け。</summary>
 public class EstimateJobsTests
 {
     private readonly NodeRepository _repo = new();
@@ -14,6 +16,179 @@ public class EstimateJobsTests
         };
         _repo.Insert(n);
         return n;
+    }
+
+    private string[] Names(EstimateNode parent) => _repo.GetChildren(parent.Id).Select(n => n.Name).ToArray();
+
+    private static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(t => All(t.Nodes).Prepend(t));
+
+    /// <summary>主画面のツリーで階層を選ぶ。</summary>
+    private static TreeView Choose(MainForm form, string name)
+    {
+        var tree = Ui.All<TreeView>(form).First();
+        tree.SelectedNode = All(tree.Nodes).First(t => ((EstimateNode)t.Tag).Name == name);
+        Application.DoEvents();
+        return tree;
+    }
+
+    /// <summary>表で行を選ぶ。</summary>
+    private static void Pick(MainForm form, string name)
+    {
+        var grid = MainFormTests.FindGrid(form, "colName");
+        grid.CurrentCell = grid["colName", grid.Rows.Cast<DataGridViewRow>().First(r => ((EstimateNode)r.DataBoundItem).Name == name).Index];
+    }
+
+    [Fact]
+    public void 階層追加は選んだ階層の後ろ_下階層追加はその中に足し_見積やL5の下へは足さない()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var a = Add(root, "内装", hier: true);
+        Add(root, "外装", hier: true);
+        Add(Add(Add(a, "種別", hier: true), "細目", hier: true), "明細", hier: true);
+        using var form = Ui.ShowMain();
+
+        Ui.Call(form, "AddSiblingNode"); // 見積を選んでいる: 足さない
+        Choose(form, "内装");
+        Ui.Call(form, "AddSiblingNode");
+        Choose(form, "内装");
+        Ui.Call(form, "AddChildNode");
+        Choose(form, "明細");
+        string? caption = null;
+        Ui.OnNextDialog(m => { caption = m.Text; m.Close(); });
+        Ui.Call(form, "AddChildNode");
+
+        Assert.Equal(new[] { "内装", "新しい工種", "外装" }, Names(root));
+        Assert.Equal(new[] { "種別", "新しい種別" }, Names(a));
+        Assert.Equal(3, _repo.GetChildren(a.Id)[1].Level);
+        Assert.Equal("追加不可", caption);
+        Assert.Equal(8, _repo.GetAll().Count);
+        form.Close();
+    }
+
+    [Fact]
+    public void 階層削除は確かめてから配下ごと消す()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        Add(Add(root, "内装", hier: true), "クロス", 10, 1000);
+        Add(root, "外装", hier: true);
+        using var form = Ui.ShowMain();
+        var tree = Choose(form, "内装");
+        string? caption = null;
+        Ui.OnNextDialog(m => { caption = m.Text; Ui.Click(m, "OK"); });
+
+        Ui.Call(form, "DeleteSelectedNode");
+
+        Assert.Equal("削除確認", caption);
+        Assert.Equal(new[] { "外装" }, Names(root));
+        Assert.Equal(2, _repo.GetAll().Count);
+        Assert.Equal(new[] { "外装" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(t => ((EstimateNode)t.Tag).Name));
+        form.Close();
+    }
+
+    [Fact]
+    public void 上へ下へは選んだ行を入れ替えて選んだままにする()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        foreach (var name in new[] { "a", "b", "c" }) Add(root, name, 1, 100);
+        using var form = Ui.ShowMain();
+        Pick(form, "b");
+
+        Ui.Call(form, "MoveSelectedRow", -1);
+        Ui.Call(form, "MoveSelectedRow", -1); // 先頭より上へは動かない
+        Assert.Equal(new[] { "b", "a", "c" }, Names(root));
+        Ui.Call(form, "MoveSelectedRow", 1);
+        Ui.Call(form, "MoveSelectedRow", 1);
+        Assert.Equal(new[] { "a", "c", "b" }, Names(root));
+        form.Close();
+    }
+
+    [Fact]
+    public void 行挿入は選んだ行の上に入る()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        Add(root, "a", 1, 100);
+        Add(root, "b", 1, 100);
+        using var form = Ui.ShowMain();
+        Pick(form, "b");
+
+        Ui.Call(form, "InsertSubtotalAbove");
+
+        Assert.Equal(new[] { "a", "小計", "b" }, Names(root));
+        Assert.True(_repo.GetChildren(root.Id)[1].IsSubtotal);
+        form.Close();
+    }
+
+    [Fact]
+    public void 下階層に移動は階層行の中を開き明細行は階層に変え_上階層に移動は一つ上を開く()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var s = Add(Add(root, "内装", hier: true), "仕上", hier: true);
+        Add(s, "クロス");
+        using var form = Ui.ShowMain();
+        var tree = Ui.All<TreeView>(form).First();
+        string Shown() => ((EstimateNode)tree.SelectedNode.Tag).Name;
+
+        Pick(form, "内装");
+        Ui.Call(form, "DemoteSelectedHierarchy");
+        Pick(form, "仕上");
+        Ui.Call(form, "DemoteSelectedHierarchy");
+        Assert.Equal("仕上", Shown());
+        Pick(form, "クロス");
+        Ui.Call(form, "DemoteSelectedHierarchy");
+        Assert.True(_repo.GetChildren(s.Id).Single().IsHierarchy);
+        Assert.Equal("クロス", Shown());
+        Ui.Call(form, "PromoteSelectedHierarchy");
+        Assert.Equal("仕上", Shown());
+        form.Close();
+    }
+
+    [Fact]
+    public void Excel貼り付けは見出しから列の項目を推し量り_見出しが無ければ並び順に割り当てる()
+    {
+        List<ExcelPasteForm.PasteRow> Paste(params string[][] rows)
+        {
+            using var form = new ExcelPasteForm(rows.Select(r => r.ToList()).ToList(), ["m2"]);
+            form.Show();
+            Ui.Click(form, "追加");
+            return form.Result;
+        }
+
+        var r = Assert.Single(Paste(["品名", "仕様", "実行単価", "数量", "単価"], ["クロス", "1000番", "900", "10", "1,200"], ["", "", "", "", ""]));
+        Assert.Equal(("クロス", "1000番", 10m, 1200m, 900m), (r.Name, r.Specification, r.Quantity, r.UnitPrice, r.ActualUnitPrice));
+        r = Assert.Single(Paste(["床", "", "5", "m2", "3000", "注"]));
+        Assert.Equal(("床", 5m, "m2", 3000m, "注"), (r.Name, r.Quantity, r.Unit, r.UnitPrice, r.Remarks));
+    }
+
+    [Fact]
+    public void ツリーで編集は落とした置き場所を保存する()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        var a = Add(root, "内装", hier: true);
+        var k = Add(a, "クロス", 10, 1000);
+        var b = Add(root, "外装", hier: true);
+        using var form = Ui.ShowMain();
+        Ui.OnNextDialog(dialog =>
+        {
+            var tree = Ui.All<TreeView>(dialog).Single();
+            var (moved, target) = (tree.Nodes[0].Nodes[0], tree.Nodes[0].Nodes[1]);
+            var at = tree.PointToScreen(new System.Drawing.Point(target.Bounds.Left + 5, target.Bounds.Top + target.Bounds.Height / 2));
+            Ui.Call(tree, "OnDragDrop", new DragEventArgs(new DataObject(moved), 0, at.X, at.Y, DragDropEffects.Move, DragDropEffects.Move));
+            Ui.Click(dialog, "保存");
+        });
+
+        Ui.Call(form, "OpenHierarchyTreeEditor");
+
+        Assert.Equal(new[] { "外装" }, Names(root));
+        var placed = _repo.GetAll().ToDictionary(n => n.Id);
+        Assert.Equal((b.Id, 3), (placed[a.Id].ParentId!.Value, placed[a.Id].Level));
+        Assert.Equal(4, placed[k.Id].Level);
+        form.Close();
     }
 
     [Fact]
