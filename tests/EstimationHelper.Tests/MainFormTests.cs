@@ -84,6 +84,99 @@ public class MainFormTests
         form.Close();
     }
 
+    [Fact]
+    public void ツリーで階層を選ぶと表にその子の行と新規入力の行が並ぶ()
+    {
+        using var db = new TestDb();
+        EstimateNode Add(EstimateNode? parent, string name)
+        {
+            var n = new EstimateNode { ParentId = parent?.Id, Level = (parent?.Level ?? 0) + 1, Name = name, IsHierarchy = parent is not { Level: 2 } };
+            new NodeRepository().Insert(n);
+            return n;
+        }
+        var kind = Add(Add(null, "見積"), "仮設工事");
+        Add(kind, "足場");
+        Add(kind, "養生");
+        using var form = Ui.ShowMain();
+
+        var tree = Ui.All<TreeView>(form).First();
+        tree.SelectedNode = tree.Nodes[0].Nodes[0];
+        Application.DoEvents();
+
+        var grid = FindGrid(form, "colName");
+        Assert.Equal(new[] { "足場", "養生", "" }, grid.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells["colName"].FormattedValue}"));
+        form.Close();
+    }
+
+    [Fact]
+    public void TabとEnterは次の入力セルへ進みタブ区切りの表はセルへ貼り付く()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        var grid = FindGrid(form, "colName");
+        grid.Focus();
+
+        Ui.Call(form, "HandleGridKey", Keys.Tab);
+        Assert.Equal("colSpec", grid.CurrentCell.OwningColumn.Name);
+        Ui.Call(form, "HandleGridKey", Keys.Enter);
+        Assert.Equal("colQty", grid.CurrentCell.OwningColumn.Name);
+
+        grid.CurrentCell = grid["colName", 0];
+        Clipboard.SetText("足場\t\t2\r\n養生\t\t3");
+        Ui.Call(form, "HandleGridKey", Keys.Control | Keys.V);
+
+        var rows = new NodeRepository().GetAll().Where(n => n.ParentId != null).OrderBy(n => n.SortOrder);
+        Assert.Equal(new[] { ("足場", 2m), ("養生", 3m) }, rows.Select(n => (n.Name, n.Quantity)));
+        form.Close();
+    }
+
+    [Fact]
+    public void 起動時は前回の見積を開き前回が無く見積が複数なら選択画面で選ぶ()
+    {
+        using var db = new TestDb();
+        var a = new EstimateNode { Level = 1, Name = "見積A", IsHierarchy = true };
+        var b = new EstimateNode { Level = 1, Name = "見積B", IsHierarchy = true };
+        new NodeRepository().Insert(a);
+        new NodeRepository().Insert(b);
+        AppSettings.SetCurrentEstimateId(a.Id);
+        using var form = new MainForm();
+        form.Load += (_, _) => Ui.OnNextDialog(selector => // 主画面そのものは拾わず、Shown で開く選択画面を待つ
+        {
+            var list = Ui.All<DataGridView>(selector).First();
+            list.CurrentCell = list[0, 1]; // 見積B
+            Ui.Call(selector, "OpenSelected");
+        });
+        form.Show();
+        var tree = Ui.All<TreeView>(form).First();
+        Assert.Equal(a.Id, ((EstimateNode)tree.Nodes[0].Tag).Id);
+
+        AppSettings.SetCurrentEstimateId(null);
+        Ui.Call(form, "OpenStartupEstimate");
+        Assert.Equal(b.Id, ((EstimateNode)tree.Nodes[0].Tag).Id);
+        form.Close();
+    }
+
+    [Fact]
+    public void 見積を複製すると複製が開き見積を削除すると残りの見積が開く()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        var tree = Ui.All<TreeView>(form).First();
+        var first = (EstimateNode)tree.Nodes[0].Tag;
+
+        Ui.OnNextDialog(dialog => Ui.Click(dialog, "複製"));
+        Ui.Call(form, "DuplicateCurrentEstimate");
+        var copy = (EstimateNode)tree.Nodes[0].Tag;
+        Assert.Equal((first.Name, 2), (copy.Name, new NodeRepository().GetRoots().Count));
+        Assert.NotEqual(first.Id, copy.Id);
+
+        Ui.OnNextDialog(message => Ui.Click(message, "OK"));
+        Ui.Call(form, "DeleteCurrentEstimate");
+        Assert.Equal(first.Id, Assert.Single(new NodeRepository().GetRoots()).Id);
+        Assert.Equal(first.Id, ((EstimateNode)tree.Nodes[0].Tag).Id);
+        form.Close();
+    }
+
     internal static void Type(DataGridView grid, int row, string column, string text)
     {
         grid.CurrentCell = grid[column, row];
