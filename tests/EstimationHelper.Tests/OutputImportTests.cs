@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using ClosedXML.Excel;
 using EstimationHelper.Reports;
 
@@ -236,5 +237,55 @@ public class OutputImportTests
         Assert.Equal(7, lines.Length);
         Assert.Contains("2\t仮設工事\t足場\t\t10\tm2\t1500\t15000\t", lines);
         Assert.Contains("2\t解体工事\t内装\t\t\t\t\t50000\t", lines);
+    }
+
+    [Fact]
+    public void ファイルと結合は見積ファイルの行を開いている見積の末尾に足す()
+    {
+        using var db = new TestDb();
+        var repo = new NodeRepository();
+        long source = Seed(repo);
+        var path = Path.Combine(db.Folder, "結合元.u1est");
+        EstimatePackageService.Write(EstimatePackageService.BuildPackage(source), path);
+        long target = repo.Insert(new EstimateNode { Level = 1, Name = "結合先", IsHierarchy = true });
+
+        var outcome = EstimateMergeService.Merge(repo, EstimateMergeService.FromFile(path), target, new EstimateMergeOptions { WrapInHierarchy = false });
+
+        Assert.Equal(6, outcome.AddedNodeCount);
+        Assert.Equal(Shape(repo, source).Skip(1), Shape(repo, target).Skip(1));
+    }
+
+    /// <summary>次に開くファイル選択の画面で path を開き、続く貼り付けの画面で「追加」を押す。</summary>
+    private static void OpenThenAdd(string path) => Ui.OnNextDialog(open =>
+    {
+        Ui.OnNextDialog(paste => Ui.Click(paste, "追加"));
+        Ui.All<ComboBox>(open).Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; // ファイル名の欄
+        open.AcceptButton.PerformClick();
+    });
+
+    [Fact]
+    public void CSV取込とExcel取込は表の行を金額つきで開いている階層に足す()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        var csv = Path.Combine(db.Folder, "取込.csv");
+        File.WriteAllText(csv, "名称,数量,単位,単価\r\n型枠,2,m2,\"1,500\"\r\n", Encoding.GetEncoding(932));
+        var xlsx = Path.Combine(db.Folder, "取込.xlsx");
+        using (var wb = new XLWorkbook())
+        {
+            var ws = wb.AddWorksheet("内訳");
+            ws.Cell("A1").InsertData(new[] { new object[] { "名称", "数量", "単位", "単価" }, ["鉄筋", 2.5, "t", 90000] });
+            wb.SaveAs(xlsx);
+        }
+
+        OpenThenAdd(csv);
+        Ui.Call(form, "ImportGenericCsv");
+        OpenThenAdd(xlsx);
+        Ui.Call(form, "ImportExcel");
+
+        var grid = MainFormTests.FindGrid(form, "colName");
+        // 後の取込は、前の取込で選ばれた先頭の行の上に入る
+        Assert.Equal(["鉄筋 225,000", "型枠 3,000"], Enumerable.Range(0, 2).Select(i => $"{grid["colName", i].FormattedValue} {grid["colEstA", i].FormattedValue}"));
+        form.Close();
     }
 }

@@ -1,3 +1,7 @@
+using System.Windows.Forms;
+using EstimationHelper.Reports;
+using Krypton.Toolkit;
+
 namespace EstimationHelper.Tests;
 
 public class ToolsTests
@@ -107,5 +111,82 @@ public class ToolsTests
             Ui.Click(page, "OK");
         }
         Assert.False(SettingsDefaults.HasOptions || SettingsDefaults.HasPageSettings);
+    }
+
+    [Fact]
+    public void オプション設定の既定の税率で新規見積を作る()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        Ui.OnNextDialog(options =>
+        {
+            Ui.All<NumericUpDown>(options).Single(n => n.DecimalPlaces == 1).Value = 8m;
+            Ui.Click(options, "OK");
+        });
+        Ui.Call(form, "OpenOptionsForm");
+        Ui.OnNextDialog(dialog =>
+        {
+            Ui.All<TextBox>(dialog).First().Text = "新築工事";
+            Ui.Click(dialog, "作成");
+        });
+
+        Ui.Call(form, "CreateNewEstimate");
+
+        Assert.Equal(8m, new NodeRepository().GetRoots().Single(r => r.Name == "新築工事").TaxRate);
+        form.Close();
+    }
+
+    [Fact]
+    public void オプション設定で実行列を隠すと主画面の実行の列が消える()
+    {
+        using var db = new TestDb();
+        using var form = Ui.ShowMain();
+        var columns = MainFormTests.FindGrid(form, "colName").Columns;
+        Ui.OnNextDialog(options =>
+        {
+            Ui.All<CheckBox>(options).Single(c => c.Text.StartsWith("実行数量")).Checked = true;
+            Ui.Click(options, "OK");
+        });
+
+        Ui.Call(form, "OpenOptionsForm");
+
+        Assert.False(columns["colActQty"].Visible || columns["colActA"].Visible || columns["colGP"].Visible);
+        Assert.True(columns["colEstA"].Visible);
+        form.Close();
+    }
+
+    [Fact]
+    public void 自社情報は帳票の発行元になる()
+    {
+        using var db = new TestDb();
+        var root = Add(null, "見積", hier: true);
+        string[] values = ["山田建設", "100-0001", "東京都千代田区1-1", "03-1111-2222", "03-1111-3333", "山田"];
+        using var dlg = new CompanyInfoForm();
+        Ui.OnNextDialog(f =>
+        {
+            foreach (var (box, v) in Ui.All<TextBox>(f).Zip(values, (b, v) => (b, v))) box.Text = $" {v} ";
+            Ui.Click(f, "保存");
+        });
+        dlg.ShowDialog();
+
+        var d = EstimateReportBuilder.Build(_repo, root.Id);
+        Assert.Equal(values, [d.IssuerName, d.IssuerPostalCode, d.IssuerAddress, d.IssuerTel, d.IssuerFax, d.IssuerContactPerson]);
+    }
+
+    [Fact]
+    public void リボンの配色は次の起動でも選んだものになる()
+    {
+        using var db = new TestDb();
+        using (var form = Ui.ShowMain())
+        {
+            Ui.Call(form, "ApplyRibbonPalette", PaletteMode.Microsoft365White, true); // 配色メニューの「白」
+            form.Close();
+        }
+        new KryptonManager().GlobalPaletteMode = PaletteMode.Microsoft365Silver;   // 次の起動は既定の配色から始まる
+
+        using var next = Ui.ShowMain();
+
+        Assert.Equal(PaletteMode.Microsoft365White, KryptonManager.CurrentGlobalPaletteMode);
+        next.Close();
     }
 }
