@@ -259,7 +259,10 @@ public class OutputImportTests
     private static void OpenThenAdd(string path) => Ui.OnNextDialog(open =>
     {
         Ui.OnNextDialog(paste => Ui.Click(paste, "追加"));
-        Ui.All<ComboBox>(open).Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; // ファイル名の欄
+        var name = Ui.All<ComboBox>(open).Single(c => c.DropDownStyle == ComboBoxStyle.DropDown); // ファイル名の欄
+        name.Text = Path.GetDirectoryName(path); // 先にそのフォルダへ移る (前回のフォルダが消えていても開けるように)
+        open.AcceptButton.PerformClick();
+        name.Text = path;
         open.AcceptButton.PerformClick();
     });
 
