@@ -141,9 +141,10 @@ public partial class MainForm
             SummaryColumn("sColTax", "税込金額", nameof(SummaryRow.WithTax), "#,##0"));
         s.Columns["sColScope"].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         s.DataSource = _summaryRows;
+        Font? bold = null;
         s.CellFormatting += (_, e) =>
         {
-            if (e.RowIndex == _summaryRows.Count - 1) e.CellStyle.Font = new Font(s.Font, FontStyle.Bold);
+            if (e.RowIndex == _summaryRows.Count - 1) e.CellStyle.Font = bold ??= new Font(s.Font, FontStyle.Bold);
             if (e.Value is decimal d && d < 0) e.CellStyle.ForeColor = Color.Red;
         };
     }

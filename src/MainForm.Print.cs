@@ -48,17 +48,13 @@ public partial class MainForm : KryptonForm
     private void ExportPdf()
     {
         if (BuildReportOrWarn() is not { } data) return;
-        using var dlg = new SaveFileDialog
-        {
-            Filter = "PDF ファイル (*.pdf)|*.pdf",
-            FileName = (string.IsNullOrWhiteSpace(data.EstimateName) ? "見積書" : data.EstimateName) + ".pdf",
-        };
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        var path = AskSavePath("PDF ファイル (*.pdf)|*.pdf", string.IsNullOrWhiteSpace(data.EstimateName) ? "見積書" : data.EstimateName, ".pdf");
+        if (path is null) return;
         try
         {
-            new EstimatePdfDocument(data).GeneratePdf(dlg.FileName);
-            PdfBookmarkWriter.TryAddBookmarks(dlg.FileName, data);
-            _statusLabel.Text = "PDF を出力しました: " + dlg.FileName;
+            new EstimatePdfDocument(data).GeneratePdf(path);
+            PdfBookmarkWriter.TryAddBookmarks(path, data);
+            _statusLabel.Text = "PDF を出力しました: " + path;
         }
         catch (Exception ex)
         {

@@ -27,7 +27,7 @@ public sealed class PageSettingsForm : Form
     };
 
     private readonly List<(Action<PageSettings> Load, Action<PageSettings> Save)> _binds = new();
-    private readonly string[] _families = new InstalledFontCollection().Families.Select(f => f.Name).ToArray();
+    private readonly string[] _families;
 
     /// <summary>編集したページ設定（OK のときに値が入る）。</summary>
     public PageSettings Result { get; }
@@ -40,6 +40,7 @@ public sealed class PageSettingsForm : Form
         DialogKit.Prepare(this, "ページ設定", 560, 560);
         AppIcon.Apply(this);
         Result = settings;
+        using (var fonts = new InstalledFontCollection()) _families = fonts.Families.Select(f => f.Name).ToArray();
         var tabs = new TabControl { Dock = DockStyle.Fill };
 
         var t = DialogKit.Tab(tabs, "用紙・行");

@@ -292,6 +292,10 @@ namespace EstimationHelper {
 
         private void DeleteEstimate() {
             if (CurrentRow() is not { } row) return;
+            if (row.InUseBy.Length > 0) {
+                CenteredMessage.Show($"この見積は他の人が使用中のため削除できません。\n\n使用者: {row.InUseBy}\n\n相手が見積を閉じると削除できるようになります。\n\n誰も開いていないはずなのにこの表示が出るときは、\nツールバーの「使用中を解除」で印を外してください。", "使用中", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             if (MessageBox.Show($"見積「{row.Name}」と配下すべて（工種/種別/細目/明細）を削除します。\nこの操作は取り消せません。よろしいですか？", "削除確認", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
             try { _repo.Delete(row.Id); Reload(); }
             catch (Exception ex) { MessageBox.Show($"削除失敗: {ex.Message}", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); }

@@ -74,13 +74,21 @@ public static class Database
         if (!prepared) Directory.CreateDirectory(Path.GetDirectoryName(path)!);
 
         var con = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
-        con.Open();
-        if (!prepared)
+        try
         {
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = Schema;
-            cmd.ExecuteNonQuery();
-            lock (_prepared) _prepared.Add(path);
+            con.Open();
+            if (!prepared)
+            {
+                using var cmd = con.CreateCommand();
+                cmd.CommandText = Schema;
+                cmd.ExecuteNonQuery();
+                lock (_prepared) _prepared.Add(path);
+            }
+        }
+        catch
+        {
+            con.Dispose();
+            throw;
         }
         return con;
     }

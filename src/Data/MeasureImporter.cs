@@ -102,9 +102,9 @@ ORDER BY sort_order";
         if (r.IsDBNull(i)) return null;
         try
         {
-            var s = r.GetValue(i)?.ToString();
+            var s = Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture);
             if (string.IsNullOrWhiteSpace(s)) return null;
-            return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : null;
+            return decimal.TryParse(s, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var d) ? d : null;
         }
         catch (InvalidCastException) { return null; }
     }

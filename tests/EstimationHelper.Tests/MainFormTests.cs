@@ -157,6 +157,30 @@ public class MainFormTests
     }
 
     [Fact]
+    public void 選択画面は他の人が使用中の見積を削除しない()
+    {
+        using var db = new TestDb();
+        var a = new EstimateNode { Level = 1, Name = "見積A", IsHierarchy = true };
+        new NodeRepository().Insert(a);
+        using (var con = Database.OpenConnection())
+        {
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = "INSERT INTO app_locks VALUES ($r, 'other', 'PC-2', 'other-session', $t, $t)";
+            cmd.Parameters.AddWithValue("$r", LockService.EstimateResource(a.Id));
+            cmd.Parameters.AddWithValue("$t", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+            cmd.ExecuteNonQuery();
+        }
+        using var selector = new EstimateSelectorForm();
+        selector.Show();
+        string? shown = null;
+        Ui.OnNextDialog(message => { shown = message.Text; Ui.Click(message, "OK"); });
+        Ui.Call(selector, "DeleteEstimate");
+        Assert.Equal("使用中", shown);
+        Assert.Single(new NodeRepository().GetRoots());
+        selector.Close();
+    }
+
+    [Fact]
     public void 見積を複製すると複製が開き見積を削除すると残りの見積が開く()
     {
         using var db = new TestDb();
