@@ -161,22 +161,12 @@ public class DataTests
         LockService.ReleaseEstimate(1);
         Assert.Null(LockService.GetEstimate(1));
 
-        void OtherSession(string resource, DateTime heartbeat)
-        {
-            using var con = Database.OpenConnection();
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "INSERT OR REPLACE INTO app_locks VALUES ($r, 'other', 'PC-2', 'other-session', $t, $t)";
-            cmd.Parameters.AddWithValue("$r", resource);
-            cmd.Parameters.AddWithValue("$t", heartbeat.ToString("yyyy-MM-dd HH:mm:ss"));
-            cmd.ExecuteNonQuery();
-        }
-
-        OtherSession(LockService.EstimateResource(2), DateTime.UtcNow);
+        TestDb.OtherSession(LockService.EstimateResource(2), DateTime.UtcNow);
         Assert.False(LockService.TryAcquireEstimate(2, out var heldBy));
         Assert.Equal("other (PC-2)", heldBy!.Owner);
         Assert.Contains(2L, LockService.GetEstimateLocks().Keys);
 
-        OtherSession(LockService.EstimateResource(3), DateTime.UtcNow - LockService.StaleAfter - TimeSpan.FromMinutes(1));
+        TestDb.OtherSession(LockService.EstimateResource(3), DateTime.UtcNow - LockService.StaleAfter - TimeSpan.FromMinutes(1));
         Assert.Null(LockService.GetEstimate(3));
         Assert.True(LockService.TryAcquireEstimate(3, out _));    // 失効したロックは奪える
         Assert.True(LockService.GetEstimate(3)!.IsMine);

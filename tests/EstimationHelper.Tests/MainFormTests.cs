@@ -162,14 +162,7 @@ public class MainFormTests
         using var db = new TestDb();
         var a = new EstimateNode { Level = 1, Name = "見積A", IsHierarchy = true };
         new NodeRepository().Insert(a);
-        using (var con = Database.OpenConnection())
-        {
-            using var cmd = con.CreateCommand();
-            cmd.CommandText = "INSERT INTO app_locks VALUES ($r, 'other', 'PC-2', 'other-session', $t, $t)";
-            cmd.Parameters.AddWithValue("$r", LockService.EstimateResource(a.Id));
-            cmd.Parameters.AddWithValue("$t", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
-            cmd.ExecuteNonQuery();
-        }
+        TestDb.OtherSession(LockService.EstimateResource(a.Id), DateTime.UtcNow);
         using var selector = new EstimateSelectorForm();
         selector.Show();
         string? shown = null;

@@ -22,5 +22,16 @@ public sealed class TestDb : IDisposable
         Database.Open(Path);
     }
 
+    /// <summary>別の人 (other / PC-2) が <paramref name="resource"/> を使用中という印を入れる。</summary>
+    public static void OtherSession(string resource, DateTime heartbeat)
+    {
+        using var con = Database.OpenConnection();
+        using var cmd = con.CreateCommand();
+        cmd.CommandText = "INSERT OR REPLACE INTO app_locks VALUES ($r, 'other', 'PC-2', 'other-session', $t, $t)";
+        cmd.Parameters.AddWithValue("$r", resource);
+        cmd.Parameters.AddWithValue("$t", heartbeat.ToString("yyyy-MM-dd HH:mm:ss"));
+        cmd.ExecuteNonQuery();
+    }
+
     public void Dispose() => Directory.Delete(Folder, recursive: true);
 }
