@@ -277,3 +277,10 @@ public sealed class CoverLayout
         return layout;
     }
 }
+
+/// <summary>表紙テキストの水平配置。</summary>
+public enum CoverAlign { Left, Center, Right }
+/// <summary>表紙テキストの垂直配置。</summary>
+public enum CoverVAlign { Top, Middle, Bottom }
+/// <summary>表紙テキストの罫線包み。</summary>
+public enum CoverBorder { None, Bottom, Box }

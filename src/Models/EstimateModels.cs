@@ -183,3 +183,10 @@ public class EstimateNode
 
     public decimal DisplayGrossProfitRate => IsLeaf ? GrossProfitRate : Aggregate!.GrossProfitRate;
 }
+
+/// <summary>表示順を保存できるマスタ行。</summary>
+public interface IMasterSortable
+{
+    long Id { get; }
+    int SortOrder { get; set; }
+}

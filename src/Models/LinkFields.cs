@@ -1,5 +1,25 @@
 namespace EstimationHelper.Models;
 
+/// <summary>行同士をつなぐ同期対象の項目。</summary>
+[System.Flags]
+public enum LinkFields
+{
+    None = 0,
+    Name = 1,
+    Specification = 2,
+    Quantity = 4,
+    Unit = 8,
+    EstimateUnitPrice = 16,
+    Remarks = 32,
+    ActualQuantity = 64,
+    ActualUnit = 128,
+    ActualUnitPrice = 256,
+    ExecutionRemarks = 512,
+    EstimateSide = Name | Specification | Quantity | Unit | EstimateUnitPrice | Remarks,
+    ActualSide = ActualQuantity | ActualUnit | ActualUnitPrice | ExecutionRemarks,
+    All = EstimateSide | ActualSide,
+}
+
 /// <summary>
 /// リンク元の 1 フィールド分の定義。フラグ・表示名・グリッド列・SQL 列・見積側か実行側か、
 /// 値のコピーと SQL へ渡す値の取得をひとまとめにしたレコード。

@@ -99,3 +99,11 @@ public sealed class PrintFontSet
         Total = Total.Clone()
     };
 }
+
+/// <summary>印刷テキストの水平配置。</summary>
+public enum PrintTextAlign
+{
+    Left = 0,
+    Center = 1,
+    Right = 2,
+}
