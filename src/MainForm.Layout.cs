@@ -95,7 +95,7 @@ public partial class MainForm : KryptonForm
         ReloadTree(node.ParentId);
     }
 
-    #region パネルの配置（1.2.22）
+    #region パネルの配置
 
     /// <summary>
     /// ドック一式を作る。パネルは3枚（マスタ・見積・積算ヘルパーから追加）。
@@ -213,7 +213,7 @@ public partial class MainForm : KryptonForm
 
     #endregion
 
-    #region つまみのきわに光らせる証を、形に合わせて太めに作る（4.5.0+）
+    #region つまみのきわに光らせる証を、形に合わせて太めに作る
 
     /// <summary>
     /// つまみの並びの両端の余白をなくす。
@@ -287,7 +287,7 @@ public partial class MainForm : KryptonForm
 
     #endregion
 
-    #region パネルの大きさを覚える（1.2.23）
+    #region パネルの大きさを覚える
 
     /// <summary>
     /// パネルを隠すときに、そのときの箱の大きさを覚える。
@@ -321,7 +321,7 @@ public partial class MainForm : KryptonForm
 
     #endregion
 
-    #region 追加パネル（1.2.23）
+    #region 追加パネル
 
     private KryptonPage BuildMasterPage()
     {
@@ -401,7 +401,7 @@ public partial class MainForm : KryptonForm
 
     #endregion
 
-    #region パネルの配置を取っておく（1.2.23）
+    #region パネルの配置を取っておく
 
     /// <summary>
     /// 前回終了時のパネルの配置を戻す。取っておきが無いか壊れていれば、既定の配置のまま開く。

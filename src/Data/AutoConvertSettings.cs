@@ -1,7 +1,7 @@
 namespace EstimationHelper.Data;
 
 /// <summary>
-/// 編集確定時に自動で表記揺れを整える設定（MVP）。
+/// 編集確定時に自動で表記揺れを整える設定。
 /// 列ごとに TextConvertRule を持つだけの素朴な構造。
 /// </summary>
 public sealed class AutoConvertSettings

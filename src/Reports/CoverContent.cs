@@ -5,7 +5,7 @@ namespace EstimationHelper.Reports;
 
 /// <summary>
 /// 表紙のセルに出す値・空行デフォルトラベルの導出（React 版 renderCoverValue / resolveCoverLabel の写し）。
-/// CoverPdfRenderer / CoverHtmlRenderer から共用する。
+/// CoverPdfRenderer と CoverLayoutForm から共用する。
 /// </summary>
 public static class CoverContent
 {

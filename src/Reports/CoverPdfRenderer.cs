@@ -18,10 +18,10 @@ public static class CoverPdfRenderer
     /// <summary>1mm のポイント換算。</summary>
     public const float PtPerMm = 2.8346457f;
 
-    /// <summary>セル内側の余白（RenderReport.CellPaddingPt と同値）。</summary>
+    /// <summary>セル内側の余白。</summary>
     public const float PaddingPt = 2f;
 
-    /// <summary>見出し・値の間隔（RenderReport.MetaGapPt と同値）。</summary>
+    /// <summary>見出し・値の間隔。</summary>
     public const float LabelGapPt = 3f;
 
     /// <summary>
