@@ -253,7 +253,7 @@ public sealed class EstimateCoverForm : Form
         SetOptionalDate(_dtpBilling, _root.BillingDate);
         _numTax.Value = Math.Clamp(_root.TaxRate, _numTax.Minimum, _numTax.Maximum);
         _txtValidity.Text = string.IsNullOrWhiteSpace(_root.CoverValidityText)
-            ? "発行日より30日間"
+            ? EstimateNode.DefaultCoverValidityText
             : _root.CoverValidityText;
         _dtpValidity.Value = DateTime.TryParse(_root.CoverValidityDate, out var validity)
             ? validity

@@ -69,7 +69,7 @@ public sealed class HierarchyTreeEditorForm : Form
     }
 
     private static string Label(EstimateNode n)
-        => $"[{NodePathFormatter.LevelNames[Math.Min(n.Level, 6)]}] {PdfBookmarkWriter.Flatten(n.Name)}";
+        => $"[{NodePathFormatter.LevelNames[Math.Min(n.Level, EstimateIntegrity.MaxLevel)]}] {PdfBookmarkWriter.Flatten(n.Name)}";
 
     private void Fill(long? selectId)
     {

@@ -140,7 +140,7 @@ public partial class MainForm
     private EstimateNode? ImportParentOrWarn()
     {
         var parent = CurrentGridParent();
-        if (parent == null || parent.Level >= 6)
+        if (parent == null || parent.Level >= EstimateIntegrity.MaxLevel)
         {
             CenteredMessage.Show(parent == null
                     ? "取り込み先の階層が特定できません。ツリーからノードを選択してください。"

@@ -51,7 +51,7 @@ public partial class MainForm : KryptonForm
         {
             _childBinding.Add(c);
         }
-        if (node.Level < 6)
+        if (node.Level < EstimateIntegrity.MaxLevel)
             _childBinding.Add(MakePlaceholder(node));
 
         _suppressGridEvents = false;

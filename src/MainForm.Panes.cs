@@ -61,7 +61,7 @@ public partial class MainForm
         if (parent is null)
             CenteredMessage.Show("追加先の階層が特定できません。ツリーからノードを選択してください。", "選択なし",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
-        else if (parent.Level >= 6)
+        else if (parent.Level >= EstimateIntegrity.MaxLevel)
             CenteredMessage.Show("L5配下には追加できません。", "追加不可", MessageBoxButtons.OK, MessageBoxIcon.Information);
         else
             return parent;

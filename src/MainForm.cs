@@ -58,7 +58,7 @@ namespace EstimationHelper
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (parent.Level >= 6)
+            if (parent.Level >= EstimateIntegrity.MaxLevel)
             {
                 CenteredMessage.Show("L5配下には貼り付けできません。", "貼り付け不可",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -194,7 +194,7 @@ namespace EstimationHelper
                     var cells = rows[i];
                     int target = cur.RowIndex + i;
                     bool fromPlaceholder = target >= _childBinding.Count || IsPlaceholder(_childBinding[target]);
-                    if (fromPlaceholder && parent.Level >= 6)
+                    if (fromPlaceholder && parent.Level >= EstimateIntegrity.MaxLevel)
                     {
                         cellsSkipped += cells.Count;
                         continue;
@@ -330,7 +330,7 @@ namespace EstimationHelper
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (gridParent.Level >= 6)
+            if (gridParent.Level >= EstimateIntegrity.MaxLevel)
             {
                 CenteredMessage.Show("L5配下には貼り付けできません。", "貼り付け不可",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -408,7 +408,7 @@ namespace EstimationHelper
                     "選択なし", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (parent.Level >= 6)
+            if (parent.Level >= EstimateIntegrity.MaxLevel)
             {
                 MessageBox.Show("L5配下には追加できません。", "追加不可",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -434,7 +434,7 @@ namespace EstimationHelper
                     "選択なし", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            if (parent.Level >= 6)
+            if (parent.Level >= EstimateIntegrity.MaxLevel)
             {
                 CenteredMessage.Show("L5配下には追加できません。", "追加不可",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -277,7 +277,7 @@ namespace EstimationHelper {
         }
 
         internal static List<Customer> EditCustomerMaster(IWin32Window? owner) {
-            if (!LockService.TryAcquire("master", out var info)) {
+            if (!LockService.TryAcquire(LockService.MasterResource, out var info)) {
                 CenteredMessage.Show($"マスタは他の人が編集中のため開けません。\n\n使用者: {info!.Describe()}\n\n相手がマスタ管理を閉じると開けるようになります。", "使用中", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return new CustomerRepository().GetAll();
             }
@@ -285,7 +285,7 @@ namespace EstimationHelper {
                 using var dlg = new MasterForm();
                 dlg.ShowDialog(owner);
             } finally {
-                LockService.Release("master");
+                LockService.Release(LockService.MasterResource);
             }
             return new CustomerRepository().GetAll();
         }

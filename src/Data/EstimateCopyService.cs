@@ -1,5 +1,6 @@
 using EstimationHelper.Models;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
 
 namespace EstimationHelper.Data;
 
@@ -90,13 +91,13 @@ public static class EstimateCopyService
         {
             switch (sqlite.SqliteErrorCode)
             {
-                case 5: // SQLITE_BUSY
-                case 6: // SQLITE_LOCKED
+                case raw.SQLITE_BUSY:
+                case raw.SQLITE_LOCKED:
                     return "コピー先のデータベースが使用中です。\n他の人が同じデータベースへ書き込んでいる可能性があります。\n少し待ってからもう一度お試しください。";
-                case 26: // SQLITE_NOTADB
+                case raw.SQLITE_NOTADB:
                     return "コピー先が見積データベースとして読めません。\n別の種類のファイルを選んでいないか確かめてください。";
-                case 14: // SQLITE_CANTOPEN
-                case 8: // SQLITE_READONLY
+                case raw.SQLITE_CANTOPEN:
+                case raw.SQLITE_READONLY:
                     return "コピー先のデータベースに書き込めません。\nファイルが読み取り専用になっていないか、共有フォルダへの接続が切れていないかを確かめてください。";
             }
         }

@@ -41,7 +41,7 @@ public static class EstimateMergeService
         foreach (EstimateNode top in src.TopNodes)
         {
             int shift = topLevel - top.Level;
-            if (MaxLevelIn(src.Pool, top) + shift > 6)
+            if (MaxLevelIn(src.Pool, top) + shift > EstimateIntegrity.MaxLevel)
                 return true;
         }
         return false;

@@ -105,7 +105,7 @@ public class EstimateNode
     /// <summary>子がなくても階層ノードとして扱う（葉扱いにしない）。</summary>
     public bool IsHierarchy { get; set; }
 
-    public bool IsLeaf => Level == 6 || (!HasChildren && !IsHierarchy);
+    public bool IsLeaf => Level == EstimateIntegrity.MaxLevel || (!HasChildren && !IsHierarchy);
 
     public bool IsSubtotal { get; set; }
 

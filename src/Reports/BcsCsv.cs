@@ -63,7 +63,7 @@ public static class BcsCsv
             {
                 throw new InvalidDataException($"{i + 1} 行目の数値が読めません。");
             }
-            int expectedMax = nodes.Count == 0 ? 1 : Math.Min(6, nodes[nodes.Count - 1].Level + 1);
+            int expectedMax = nodes.Count == 0 ? 1 : Math.Min(EstimateIntegrity.MaxLevel, nodes[nodes.Count - 1].Level + 1);
             if (node.Level > expectedMax || node.Level < (nodes.Count == 0 ? 1 : 2))
                 throw new InvalidDataException($"{i + 1} 行目の階層 ({node.Level}) が正しくありません。");
             nodes.Add(node);

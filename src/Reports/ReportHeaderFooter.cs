@@ -130,9 +130,9 @@ public sealed class ReportHeaderFooter
     private float ZoneWidth(int zoneCount, float reserved)
     {
         PageSettings ps = _data.PageSettings;
-        float printWidth = 841.89f
-                           - Math.Max(0f, ps.MarginLeftMm) * 2.8346457f
-                           - Math.Max(0f, ps.MarginRightMm) * 2.8346457f
+        float printWidth = ReportTable.PageWidth
+                           - Math.Max(0f, ps.MarginLeftMm) * CoverPdfRenderer.PtPerMm
+                           - Math.Max(0f, ps.MarginRightMm) * CoverPdfRenderer.PtPerMm
                            - reserved;
         return Math.Max(60f, printWidth / Math.Max(1, zoneCount) - 6f);
     }
