@@ -221,7 +221,7 @@ public sealed class CoverLayoutForm : Form
             }
             using (var font = new Font(Font.FontFamily, Math.Max(1f, f.FontSize * PtToMm * s), f.Bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
             using (var brush = new SolidBrush(ParseColor(f.TextColor, Color.Black)))
-            using (var format = new StringFormat { Alignment = (StringAlignment)(int)f.ValueAlign, LineAlignment = (StringAlignment)(int)f.VerticalAlign, Trimming = StringTrimming.EllipsisCharacter })
+            using (var format = new StringFormat { Alignment = (StringAlignment)f.ValueAlign, LineAlignment = (StringAlignment)f.VerticalAlign, Trimming = StringTrimming.EllipsisCharacter })
             {
                 g.DrawString(f.Label + CoverContent.Sample(f.Key), font, brush, r, format);
             }

@@ -11,8 +11,7 @@ public static class FormPlacement
     // is saved for the given name (caller should apply a default instead).
     public static bool RestoreWindow(Form form, string? name = null)
     {
-        OptionsSettings.WindowBounds? saved = OptionsSettings.GetWindowBounds(name);
-        if (saved is not { } r)
+        if (OptionsSettings.GetWindowBounds(name) is not { } r)
             return false;
 
         Rectangle bounds = new(r.X, r.Y, r.Width, r.Height);

@@ -411,7 +411,7 @@ public partial class MainForm
         var bounds = e.RowBounds;
         var y = bounds.Bottom - 2;
         using var pen = new Pen(Color.FromArgb(30, 60, 140), 2.5f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
-        e.Graphics!.DrawLine(pen, bounds.Left, y, bounds.Right, y);
+        e.Graphics.DrawLine(pen, bounds.Left, y, bounds.Right, y);
     }
 
     // ===== 小計枠線 =====
@@ -460,7 +460,7 @@ public partial class MainForm
         var right = Math.Min(bounds.Right, _grid.ClientSize.Width) - 2;
         if (right <= left) return;
         using var pen = new Pen(SubtotalRangeBorder, 2f);
-        var g = e.Graphics!;
+        var g = e.Graphics;
         g.DrawLine(pen, left, bounds.Top, left, bounds.Bottom - 1);
         g.DrawLine(pen, right, bounds.Top, right, bounds.Bottom - 1);
         if (e.RowIndex == range.Start) g.DrawLine(pen, left, bounds.Top + 1, right, bounds.Top + 1);
@@ -479,7 +479,7 @@ public partial class MainForm
         r.Width -= 1;
         r.Height -= 1;
         using var pen = new Pen(Color.FromArgb(255, 130, 0), 2f);
-        e.Graphics!.DrawRectangle(pen, r);
+        e.Graphics.DrawRectangle(pen, r);
         e.Handled = true;
     }
 

@@ -361,9 +361,8 @@ namespace EstimationHelper
                 var newIds = new List<long>();
                 foreach (var root in dlg.SelectedNodes)
                 {
-                    var newId = EstimateService.DuplicateNodeUnderTrimmed(
-                        _repo, dlg.SourcePool, root, gridParent);
-                    newIds.Add(newId);
+                    newIds.Add(EstimateService.DuplicateNodeUnderTrimmed(
+                        _repo, dlg.SourcePool, root, gridParent));
                 }
 
                 var siblings = _repo.GetAll()
@@ -417,7 +416,7 @@ namespace EstimationHelper
 
             var view = _viewMaster;
             if (view != null && view.IsHandleCreated) view.Reload();
-            ShowDockPage(_pageMaster!);
+            ShowDockPage(_pageMaster);
         }
 
         private void InsertPickedFromMaster(bool insertBeforeSelected)

@@ -128,8 +128,7 @@ namespace EstimationHelper {
             _rows.Clear();
             foreach (var e in nodes.Where(n => n.ParentId == null).OrderBy(n => n.Id)) {
                 var a = aggs.GetValueOrDefault(e.Id);
-                string custName;
-                custName = e.CustomerId is { } customerId && customers.TryGetValue(customerId, out var c) ? $"{c.Name} {c.Honorific}" : string.Empty;
+                var custName = e.CustomerId is { } customerId && customers.TryGetValue(customerId, out var c) ? $"{c.Name} {c.Honorific}" : string.Empty;
                 _rows.Add(new EstimateRow {
                     Id = e.Id,
                     EstimateId = e.EstimateId ?? string.Empty,

@@ -14,13 +14,12 @@ public static class ToolbarIcons
     /// <summary>アイコンを文字の上に置いたツールバーのボタン。</summary>
     public static ToolStripButton MakeButton(string text, string png, Action action)
     {
-        var button = new ToolStripButton(text, LoadRibbon(png, 24), (_, _) => action())
+        return new ToolStripButton(text, LoadRibbon(png, 24), (_, _) => action())
         {
             DisplayStyle = ToolStripItemDisplayStyle.ImageAndText,
             TextImageRelation = TextImageRelation.ImageAboveText,
             ImageScaling = ToolStripItemImageScaling.None,
         };
-        return button;
     }
 
     /// <summary>ツールバーのボタンを、いちばん広いボタンの幅にそろえる。</summary>

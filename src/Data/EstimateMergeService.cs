@@ -9,7 +9,7 @@ public static class EstimateMergeService
     public static MergeSource FromEstimate(NodeRepository repo, long rootId)
     {
         List<EstimateNode> pool = repo.GetSubtreeOf(rootId);
-        EstimateNode? root = pool.FirstOrDefault(n => n.Id == rootId)
+        EstimateNode root = pool.FirstOrDefault(n => n.Id == rootId)
             ?? throw new InvalidOperationException($"結合元の見積 id={rootId} が見つかりません。");
         return new MergeSource
         {

@@ -20,5 +20,5 @@ public sealed record MeasureRow(
     /// <summary>積算ヘルパーが仮名称だけを置いて焼く印。</summary>
     public const string UnassignedName = "（材料未設定）";
 
-    public string TradeLabel => string.IsNullOrWhiteSpace(Trade) ? string.Empty : Trade!;
+    public string TradeLabel => string.IsNullOrWhiteSpace(Trade) ? string.Empty : Trade;
 }

@@ -4,8 +4,7 @@ public static class Rounding
 {
     public static decimal RoundQuantity(decimal value)
     {
-        var snap = OptionsSettings.GetSnapshot();
-        return RoundQuantity(value, snap);
+        return RoundQuantity(value, OptionsSettings.GetSnapshot());
     }
 
     // 取得済みの snapshot を渡すためのオーバーロード。

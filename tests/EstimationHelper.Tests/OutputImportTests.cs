@@ -17,7 +17,7 @@ public class OutputImportTests
             {
                 ParentId = parent, Level = level, Name = name, IsHierarchy = hierarchy,
                 Quantity = qty, Unit = unit, EstimateUnitPrice = price, ActualQuantity = qty, ActualUnit = unit, ActualUnitPrice = price * 0.8m,
-                SortOrder = level == 1 ? 0 : (int)repo.GetChildren(parent!.Value).Count,
+                SortOrder = level == 1 ? 0 : repo.GetChildren(parent!.Value).Count,
                 EstimateId = level == 1 ? "T-1" : null, ConditionsText = level == 1 ? "支払: 月末締め" : null,
             });
         long root = Add(null, 1, "テスト見積");
