@@ -174,10 +174,10 @@ public partial class MainForm
             return;
         }
         // 選んだ各行について、リンク先なら自身を、そうでなく他の行にリンク元として参照されていれば参照側を
-        // unit として解除する。
-        var units = selection.Where(n => n.IsLinkTarget).ToList();
+        // 解除する。
+        var targetRows = selection.Where(n => n.IsLinkTarget).ToList();
         var sourceRows = selection.Where(n => !n.IsLinkTarget && _linkSourceIds.Contains(n.Id)).ToList();
-        if (units.Count == 0 && sourceRows.Count == 0)
+        if (targetRows.Count == 0 && sourceRows.Count == 0)
         {
             _statusLabel.Text = "選択した行にリンクはありません。";
             return;
@@ -185,22 +185,22 @@ public partial class MainForm
 
         var linkedTargets = sourceRows.Sum(s => LinkService.TargetsOf(s.Id, _allNodes).Count);
         var parts = new List<string>();
-        if (units.Count > 0) parts.Add($"リンク先 {units.Count} 行のリンクを解除");
+        if (targetRows.Count > 0) parts.Add($"リンク先 {targetRows.Count} 行のリンクを解除");
         if (sourceRows.Count > 0) parts.Add($"リンク元 {sourceRows.Count} 行に紐づくリンク先 {linkedTargets} 件を解除");
         if (CenteredMessage.Show(string.Join("\n", parts) + "\n\n現在の値はそのまま残ります。よろしいですか？",
                 "リンクの解除", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
             return;
 
         // 元に戻す用の控えは、リンクを消す前のうちに取る。
-        var undoNodes = units.Concat(sourceRows.SelectMany(s => LinkService.TargetsOf(s.Id, _allNodes)))
+        var undoNodes = targetRows.Concat(sourceRows.SelectMany(s => LinkService.TargetsOf(s.Id, _allNodes)))
                              .GroupBy(n => n.Id)
                              .Select(g => DeleteUndoService.Copy(g.First()))
                              .ToList();
 
         try
         {
-            foreach (var u in units)
-                _repo.SetLink(u.Id, null, LinkFields.None);
+            foreach (var target in targetRows)
+                _repo.SetLink(target.Id, null, LinkFields.None);
             foreach (var s in sourceRows)
                 _repo.ClearLinksFrom(s.Id);
             RecordDeleteUndo(new DeleteUndoEntry("リンクの解除", Array.Empty<EstimateNode>(), undoNodes, selection[0].Id));

@@ -320,8 +320,8 @@ namespace EstimationHelper
 
         private void PasteFromEstimateReference()
         {
-            var dlg = _viewEstimateRef;
-            if (dlg == null || dlg.SelectedNodes.Count == 0) return;
+            var view = _viewEstimateRef;
+            if (view == null || view.SelectedNodes.Count == 0) return;
 
             var gridParent = CurrentGridParent();
             if (gridParent == null)
@@ -337,16 +337,16 @@ namespace EstimationHelper
                 return;
             }
 
-            bool hasSubtree = dlg.SelectedNodes.Any(n => n.HasChildren || n.IsHierarchy);
-            bool wouldTrim = dlg.SelectedNodes.Any(src =>
-                EstimateService.WouldTrimDescendants(dlg.SourcePool, src, gridParent));
+            bool hasSubtree = view.SelectedNodes.Any(n => n.HasChildren || n.IsHierarchy);
+            bool wouldTrim = view.SelectedNodes.Any(src =>
+                EstimateService.WouldTrimDescendants(view.SourcePool, src, gridParent));
             if (hasSubtree || wouldTrim)
             {
                 var msg = new System.Text.StringBuilder();
                 if (hasSubtree)
-                    msg.AppendLine($"階層を含む {dlg.SelectedNodes.Count} 件を、配下ごと「{gridParent.Name}」に貼り付けます。");
+                    msg.AppendLine($"階層を含む {view.SelectedNodes.Count} 件を、配下ごと「{gridParent.Name}」に貼り付けます。");
                 else
-                    msg.AppendLine($"{dlg.SelectedNodes.Count} 件を「{gridParent.Name}」に貼り付けます。");
+                    msg.AppendLine($"{view.SelectedNodes.Count} 件を「{gridParent.Name}」に貼り付けます。");
                 if (wouldTrim)
                     msg.AppendLine("※ 貼り付け先が深いため、L5 を超える下位の階層はコピーされません。");
                 msg.Append("よろしいですか？");
@@ -359,10 +359,10 @@ namespace EstimationHelper
             try
             {
                 var newIds = new List<long>();
-                foreach (var root in dlg.SelectedNodes)
+                foreach (var root in view.SelectedNodes)
                 {
                     newIds.Add(EstimateService.DuplicateNodeUnderTrimmed(
-                        _repo, dlg.SourcePool, root, gridParent));
+                        _repo, view.SourcePool, root, gridParent));
                 }
 
                 var siblings = _repo.GetAll()

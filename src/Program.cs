@@ -30,7 +30,7 @@ namespace EstimationHelper {
         private sealed class EstimateRow {
             public long Id { get; set; }
             public string EstimateId { get; set; } = string.Empty;
-            public string IsCurrent { get; set; } = string.Empty;
+            public string CurrentMark { get; set; } = string.Empty;
             public string InUseBy { get; set; } = string.Empty;
             public string Name { get; set; } = string.Empty;
             public string IssueDate { get; set; } = string.Empty;
@@ -99,7 +99,7 @@ namespace EstimationHelper {
 
         private void BuildColumns() {
             _grid.Columns.AddRange(new DataGridViewColumn[] {
-                new DataGridViewTextBoxColumn { Name = "colMark", HeaderText = "編集中", DataPropertyName = "IsCurrent", Width = 56, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter, Font = new Font("Yu Gothic UI", 11f, FontStyle.Bold), ForeColor = Color.OrangeRed } },
+                new DataGridViewTextBoxColumn { Name = "colMark", HeaderText = "編集中", DataPropertyName = "CurrentMark", Width = 56, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter, Font = new Font("Yu Gothic UI", 11f, FontStyle.Bold), ForeColor = Color.OrangeRed } },
                 new DataGridViewTextBoxColumn { Name = "colEid", HeaderText = "見積ID", DataPropertyName = "EstimateId", Width = 90, DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter } },
                 new DataGridViewTextBoxColumn { Name = "colName", HeaderText = "件名", DataPropertyName = "Name", FillWeight = 240, AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill },
                 new DataGridViewTextBoxColumn { Name = "colInUse", HeaderText = "使用中", DataPropertyName = "InUseBy", Width = 100, DefaultCellStyle = { ForeColor = Color.FromArgb(0xbe, 0x1e, 0x1e) } },
@@ -132,7 +132,7 @@ namespace EstimationHelper {
                 _rows.Add(new EstimateRow {
                     Id = e.Id,
                     EstimateId = e.EstimateId ?? string.Empty,
-                    IsCurrent = e.Id == _currentEditingId ? "▶" : string.Empty,
+                    CurrentMark = e.Id == _currentEditingId ? "▶" : string.Empty,
                     InUseBy = locks.TryGetValue(e.Id, out var info) && !info.IsMine ? info.Owner : string.Empty,
                     Name = e.Name,
                     IssueDate = e.IssueDate ?? string.Empty,

@@ -36,7 +36,7 @@ public sealed class MasterTable
             KeyIndex = 0, NameIndex = 3,
             Load = r.GetAll, Create = () => new MaterialMaster(),
             Insert = m => r.Insert((MaterialMaster)m), Update = m => r.Update((MaterialMaster)m),
-            DeleteMany = r.DeleteMany, SaveOrder = items => r.UpdateSortOrders(items),
+            DeleteMany = r.DeleteMany, SaveOrder = r.UpdateSortOrders,
         };
     }
 

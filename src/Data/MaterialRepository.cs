@@ -65,7 +65,7 @@ WHERE id=$id";
         cmd.Parameters.AddWithValue("$o", m.SortOrder);
     }
 
-    public void UpdateSortOrders(IEnumerable<(long Id, int Order)> items)
+    public void UpdateSortOrders(IEnumerable<(long Id, int SortOrder)> items)
         => MasterSortOrder.Save("m_material", items);
 
     public void DeleteMany(IEnumerable<long> ids) => MasterSortOrder.DeleteMany("m_material", ids);

@@ -15,7 +15,7 @@ public static class MeasurePasteService
     {
         var children = repo.GetSubtreeOf(parent.Id).Where(n => n.ParentId == parent.Id).ToList();
         var nextSort = new Dictionary<long, int> { [parent.Id] = NextSort(children) };
-        var levels = new Dictionary<string, EstimateNode>(StringComparer.Ordinal);
+        var tradeNodes = new Dictionary<string, EstimateNode>(StringComparer.Ordinal);
         var newIds = new List<long>();
         var group = options.GroupByTrade && parent.Level < 5;
 
@@ -33,7 +33,7 @@ public static class MeasurePasteService
             var trade = r.TradeLabel.Trim();
             if (group && trade.Length > 0)
             {
-                if (!levels.TryGetValue(trade, out under))
+                if (!tradeNodes.TryGetValue(trade, out under))
                 {
                     under = children.FirstOrDefault(c => c.Name == trade && !c.IsSubtotal && !c.IsLeaf);
                     if (under is null)
@@ -46,7 +46,7 @@ public static class MeasurePasteService
                     {
                         nextSort[under.Id] = NextSort(repo.GetChildren(under.Id));
                     }
-                    levels[trade] = under;
+                    tradeNodes[trade] = under;
                 }
             }
             var node = new EstimateNode();
