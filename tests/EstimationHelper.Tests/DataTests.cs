@@ -6,13 +6,13 @@ public class DataTests
 {
     private readonly NodeRepository _repo = new();
 
-    private EstimateNode Add(EstimateNode? parent, string name, decimal qty = 0, decimal price = 0, decimal aqty = 0, decimal aprice = 0,
+    private EstimateNode Add(EstimateNode? parent, string name, decimal qty = 0, decimal price = 0, decimal actualQty = 0, decimal actualPrice = 0,
         string unit = "", bool hier = false, bool subtotal = false, bool expense = false, string? estimateId = null)
     {
         var n = new EstimateNode
         {
             ParentId = parent?.Id, Level = (parent?.Level ?? 0) + 1, Name = name, Quantity = qty, EstimateUnitPrice = price,
-            ActualQuantity = aqty, ActualUnitPrice = aprice, Unit = unit, ActualUnit = unit, IsHierarchy = hier,
+            ActualQuantity = actualQty, ActualUnitPrice = actualPrice, Unit = unit, ActualUnit = unit, IsHierarchy = hier,
             IsSubtotal = subtotal, IsExpense = expense, EstimateId = estimateId,
             SortOrder = parent == null ? 0 : _repo.GetChildren(parent.Id).Count,
         };
@@ -33,7 +33,7 @@ public class DataTests
         return (root, src, dst);
     }
 
-    private EstimateNode ById(List<EstimateNode> nodes, string name) => nodes.Single(n => n.Name == name);
+    private EstimateNode ByName(List<EstimateNode> nodes, string name) => nodes.Single(n => n.Name == name);
 
     [Fact]
     public void Sample_ImportsIntoEmptyFile_WithItsTotals()
@@ -46,7 +46,7 @@ public class DataTests
         Assert.Equal("SAMPLE-001", root.EstimateId);
         var nodes = _repo.GetSubtreeOf(root.Id);
         Assert.Equal(873_653m, NodeAggregator.Compute(nodes)[root.Id].EstimateAmount);
-        Assert.Equal(ById(nodes, "クロス張り").Id, ById(nodes, "クロス張り（トイレ）").LinkSourceId);
+        Assert.Equal(ByName(nodes, "クロス張り").Id, ByName(nodes, "クロス張り（トイレ）").LinkSourceId);
     }
 
     [Fact]
@@ -56,8 +56,8 @@ public class DataTests
         var root = new EstimateNode { Id = 1, Level = 1, IsHierarchy = true, HasChildren = true };
         var unit = new EstimateNode { Id = 2, ParentId = 1, Level = 2, SortOrder = 0, IsHierarchy = true, HasChildren = true, ScaleByQuantity = true, Unit = "箇所", Quantity = 3, ActualUnit = "箇所", ActualQuantity = 2 };
         var lump = new EstimateNode { Id = 3, ParentId = 1, Level = 2, SortOrder = 1, IsHierarchy = true, HasChildren = true, ScaleByQuantity = true, Unit = "式", Quantity = 4 };
-        EstimateNode Leaf(long id, long parent, int sort, decimal price, decimal aprice, bool subtotal = false, bool expense = false, decimal qty = 1)
-            => new() { Id = id, ParentId = parent, Level = 3, SortOrder = sort, Quantity = qty, ActualQuantity = qty, EstimateUnitPrice = price, ActualUnitPrice = aprice, IsSubtotal = subtotal, IsExpense = expense, Unit = expense ? "%" : "" };
+        EstimateNode Leaf(long id, long parent, int sort, decimal price, decimal actualPrice, bool subtotal = false, bool expense = false, decimal qty = 1)
+            => new() { Id = id, ParentId = parent, Level = 3, SortOrder = sort, Quantity = qty, ActualQuantity = qty, EstimateUnitPrice = price, ActualUnitPrice = actualPrice, IsSubtotal = subtotal, IsExpense = expense, Unit = expense ? "%" : "" };
         var nodes = new List<EstimateNode>
         {
             root, unit, lump,
@@ -106,11 +106,11 @@ public class DataTests
         Assert.True(result.PageSettingsRestored);
         Assert.Single(new CustomerRepository().GetAll());          // 同名の得意先を使う
         var copy = _repo.GetSubtreeOf(result.RootId);
-        Assert.Equal("横浜市", ById(copy, "見積").ProjectLocation);
-        Assert.Equal(3, ById(copy, "クロス2").Level);
-        Assert.Equal(ById(copy, "クロス").Id, ById(copy, "クロス2").LinkSourceId);
-        Assert.Equal(LinkFields.EstimateUnitPrice | LinkFields.Unit, ById(copy, "クロス2").LinkFields);
-        Assert.Equal(1000m, ById(copy, "クロス2").EstimateUnitPrice);
+        Assert.Equal("横浜市", ByName(copy, "見積").ProjectLocation);
+        Assert.Equal(3, ByName(copy, "クロス2").Level);
+        Assert.Equal(ByName(copy, "クロス").Id, ByName(copy, "クロス2").LinkSourceId);
+        Assert.Equal(LinkFields.EstimateUnitPrice | LinkFields.Unit, ByName(copy, "クロス2").LinkFields);
+        Assert.Equal(1000m, ByName(copy, "クロス2").EstimateUnitPrice);
         Assert.Equal(NodeAggregator.Compute(_repo.GetSubtreeOf(root.Id))[root.Id].EstimateAmount,
                      NodeAggregator.Compute(copy)[result.RootId].EstimateAmount);
     }
@@ -148,8 +148,8 @@ public class DataTests
         Assert.True(EstimateIntegrity.Repair(_repo, _repo.GetSubtreeOf(root.Id), root.Id) > 0);
         var fixedNodes = _repo.GetSubtreeOf(root.Id);
         Assert.Empty(EstimateIntegrity.Check(fixedNodes, root.Id));
-        Assert.Equal(3, ById(fixedNodes, "ずれ").Level);
-        Assert.Equal(ById(fixedNodes, "段6").ParentId, ById(fixedNodes, "段7").ParentId);
+        Assert.Equal(3, ByName(fixedNodes, "ずれ").Level);
+        Assert.Equal(ByName(fixedNodes, "段6").ParentId, ByName(fixedNodes, "段7").ParentId);
     }
 
     [Fact]
@@ -218,7 +218,7 @@ public class DataTests
         Assert.Equal(2, copied.Count(n => n.ParentId == null));
         var newRoot = copied.Single(n => n.EstimateId == outcome.EstimateId);
         var sub = Database.WithDatabase(target, () => _repo.GetSubtreeOf(newRoot.Id));
-        Assert.Equal(ById(sub, "クロス").Id, ById(sub, "クロス2").LinkSourceId);
+        Assert.Equal(ByName(sub, "クロス").Id, ByName(sub, "クロス2").LinkSourceId);
         Assert.Equal(2, BackupService.Inspect(target).EstimateCount);
 
         Assert.Throws<InvalidOperationException>(() => EstimateCopyService.CopyTo(root.Id, db.Path));
@@ -258,7 +258,7 @@ public class DataTests
         var wrapped = EstimateMergeService.Merge(_repo, src, target.Id, new EstimateMergeOptions { WrapInHierarchy = true, WrapName = "追加工事" });
         Assert.Equal(6, wrapped.AddedNodeCount);                  // 包み 1 + 5 行
         var nodes = _repo.GetSubtreeOf(target.Id);
-        var wrap = ById(nodes, "追加工事");
+        var wrap = ByName(nodes, "追加工事");
         Assert.Equal(2, wrap.Level);
         Assert.Equal(3, nodes.Single(n => n.Name == "工種A").Level);
         Assert.Equal(nodes.Single(n => n.Name == "クロス").Id, nodes.Single(n => n.Name == "クロス2").LinkSourceId);
@@ -309,21 +309,21 @@ public class DataTests
         using var db = new TestDb();
         var (root, source, target) = SmallEstimate();
         var before = _repo.GetSubtreeOf(root.Id);
-        var deleted = new List<EstimateNode> { DeleteUndoService.Copy(ById(before, "クロス")) };
+        var deleted = new List<EstimateNode> { DeleteUndoService.Copy(ByName(before, "クロス")) };
         var changed = LinkService.TargetsOf(source.Id, before).Select(DeleteUndoService.Copy).ToList();
 
         _repo.Delete(source.Id);
         var after = _repo.GetSubtreeOf(root.Id);
-        Assert.Null(ById(after, "クロス2").LinkSourceId);          // リンク元が消えるとリンクが外れる
-        Assert.Equal(1000m, ById(after, "クロス2").EstimateUnitPrice);
+        Assert.Null(ByName(after, "クロス2").LinkSourceId);          // リンク元が消えるとリンクが外れる
+        Assert.Equal(1000m, ByName(after, "クロス2").EstimateUnitPrice);
 
         DeleteUndoService.Undo(_repo, new DeleteUndoEntry("行の削除", deleted, changed, source.Id));
         var restored = _repo.GetSubtreeOf(root.Id);
-        Assert.Equal(source.Id, ById(restored, "クロス").Id);
-        Assert.Equal(source.Id, ById(restored, "クロス2").LinkSourceId);
+        Assert.Equal(source.Id, ByName(restored, "クロス").Id);
+        Assert.Equal(source.Id, ByName(restored, "クロス2").LinkSourceId);
 
         // リンク元を保存すると、リンクした列だけリンク先へ写る
-        var src = ById(restored, "クロス");
+        var src = ByName(restored, "クロス");
         src.EstimateUnitPrice = 1200;
         src.Name = "クロス改";
         _repo.Update(src);
@@ -346,11 +346,11 @@ public class DataTests
         using var db = new TestDb();
         var (root, _, _) = SmallEstimate();
         var pool = _repo.GetSubtreeOf(root.Id);
-        var a = ById(pool, "工種A");
+        var a = ByName(pool, "工種A");
         var p = root;
         for (int i = 2; i <= 5; i++) p = Add(p, "L" + i, hier: true);   // L5 は 5 段目
 
-        Assert.False(EstimateService.WouldTrimDescendants(pool, a, ById(_repo.GetSubtreeOf(root.Id), "L3")));
+        Assert.False(EstimateService.WouldTrimDescendants(pool, a, ByName(_repo.GetSubtreeOf(root.Id), "L3")));
         Assert.True(EstimateService.WouldTrimDescendants(pool, a, p));
         long copyId = EstimateService.DuplicateNodeUnderTrimmed(_repo, pool, a, p);
         var copy = _repo.GetSubtreeOf(copyId);
@@ -359,8 +359,8 @@ public class DataTests
         long dupRoot = EstimateService.DuplicateEstimate(_repo, root.Id, "複製", "E-2");
         var dup = _repo.GetSubtreeOf(dupRoot);
         Assert.Equal("E-2", dup.Single(n => n.Id == dupRoot).EstimateId);
-        Assert.Equal(ById(dup, "クロス").Id, ById(dup, "クロス2").LinkSourceId);
-        Assert.Equal("工種A > クロス2", NodePathFormatter.PathOf(ById(dup, "クロス2"), dup));
+        Assert.Equal(ByName(dup, "クロス").Id, ByName(dup, "クロス2").LinkSourceId);
+        Assert.Equal("工種A > クロス2", NodePathFormatter.PathOf(ByName(dup, "クロス2"), dup));
     }
 
     [Fact]

@@ -28,15 +28,15 @@ public class ReportTests
             });
 
         var root = add(null, 1, "テスト工事", hier: true);
-        var temp = add(root, 2, "仮設工事", 1, "式", hier: true);
-        var scaffold = add(temp, 3, "足場", 1, "式", hier: true);
+        var temporaryWorks = add(root, 2, "仮設工事", 1, "式", hier: true);
+        var scaffold = add(temporaryWorks, 3, "足場", 1, "式", hier: true);
         add(scaffold, 4, "足場材", 100, "m2", 1200);
         add(scaffold, 4, "養生", 1, "式", 50000);
-        add(temp, 3, "清掃", 1, "式", 30000);
-        var basis = add(root, 2, "基礎工事", 1, "式", hier: true);
-        add(basis, 3, "根切り", 20, "m3", 3000);
-        add(basis, 3, "", subtotal: true);
-        add(basis, 3, "諸経費", 10, "%", expense: true);
+        add(temporaryWorks, 3, "清掃", 1, "式", 30000);
+        var foundation = add(root, 2, "基礎工事", 1, "式", hier: true);
+        add(foundation, 3, "根切り", 20, "m3", 3000);
+        add(foundation, 3, "", subtotal: true);
+        add(foundation, 3, "諸経費", 10, "%", expense: true);
         return root;
     }
 
@@ -52,8 +52,8 @@ public class ReportTests
     private static string[] PdfPages(EstimateReportData data, string path)
     {
         new EstimatePdfDocument(data).GeneratePdf(path);
-        using var text = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 })!;
-        return text.StandardOutput.ReadToEnd().Split('\f');
+        using var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", $"\"{path}\" -") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 })!;
+        return pdftotext.StandardOutput.ReadToEnd().Split('\f');
     }
 
     [Fact]
@@ -74,16 +74,16 @@ public class ReportTests
         Assert.Equal((266000m, 26600m, 292600m), (data.TotalAmount, data.TaxAmount, data.GrandTotal));
         Assert.Equal(212800m, data.ActualTotalAmount);
 
-        var basis = data.Sections.Single(s => s.ParentName == "基礎工事");
-        Assert.Equal((2, "Ｂ", "テスト工事 > 基礎工事"), (basis.DbLevel, basis.ParentNumber, basis.Breadcrumb));
-        Assert.Equal("Ｂ 基礎工事 内訳", basis.Title);
-        var rows = basis.Rows;
+        var foundation = data.Sections.Single(s => s.ParentName == "基礎工事");
+        Assert.Equal((2, "Ｂ", "テスト工事 > 基礎工事"), (foundation.DbLevel, foundation.ParentNumber, foundation.Breadcrumb));
+        Assert.Equal("Ｂ 基礎工事 内訳", foundation.Title);
+        var rows = foundation.Rows;
         Assert.Equal(new[] { "(1)", "", "(2)" }, rows.Select(r => r.Number));
         Assert.Equal((20m, "m3", 3000m, 60000m), (rows[0].Quantity, rows[0].Unit, rows[0].UnitPrice, rows[0].Amount));
         Assert.Equal((true, "小計", 60000m), (rows[1].IsSubtotal, rows[1].Name, rows[1].Amount));
         Assert.Equal((10m, "%", 60000m, 6000m), (rows[2].Quantity, rows[2].Unit, rows[2].UnitPrice, rows[2].Amount));
-        Assert.Equal(("基礎工事 小計", 66000m), (basis.SubtotalLabel, basis.Subtotal));
-        Assert.Equal(52800m, basis.ActualSubtotal);
+        Assert.Equal(("基礎工事 小計", 66000m), (foundation.SubtotalLabel, foundation.Subtotal));
+        Assert.Equal(52800m, foundation.ActualSubtotal);
         Assert.Equal("発行日より30日間", data.ValidityText);
     }
 
@@ -214,10 +214,10 @@ public class ReportTests
         var text = string.Concat(PdfPages(data, path));
         Assert.True(PdfBookmarkWriter.TryAddBookmarks(path, data));
         using var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import);
-        var sections = pdf.PageCount - EstimatePdfDocument.SectionPageCounts(data).Sum();
-        Assert.True(sections > 3); // 表紙の後に条件書が複数ページ
+        var frontPages = pdf.PageCount - EstimatePdfDocument.SectionPageCounts(data).Sum();
+        Assert.True(frontPages > 3); // 表紙の後に条件書が複数ページ
         var clauses = Regex.Matches(text, @"第(\d+)条").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value));
         Assert.Equal(Enumerable.Range(1, 140), clauses); // 最後の条まで、各条1回ずつ
-        Assert.Equal(new[] { ("表紙", 0), ("見積条件書", 1), ("総括表", sections) }, pdf.Outlines.Select(o => (o.Title, pdf.Pages.Cast<object>().ToList().IndexOf(o.DestinationPage))));
+        Assert.Equal(new[] { ("表紙", 0), ("見積条件書", 1), ("総括表", frontPages) }, pdf.Outlines.Select(o => (o.Title, pdf.Pages.Cast<object>().ToList().IndexOf(o.DestinationPage))));
     }
 }

@@ -8,13 +8,13 @@ public class ToolsTests
 {
     private readonly NodeRepository _repo = new();
 
-    private EstimateNode Add(EstimateNode? parent, string name, decimal price = 0, decimal aprice = 0, bool hier = false,
+    private EstimateNode Add(EstimateNode? parent, string name, decimal price = 0, decimal actualPrice = 0, bool hier = false,
         bool subtotal = false, string spec = "", string unit = "")
     {
         var n = new EstimateNode
         {
             ParentId = parent?.Id, Level = (parent?.Level ?? 0) + 1, Name = name, Quantity = 1, EstimateUnitPrice = price,
-            ActualQuantity = 1, ActualUnitPrice = aprice, IsHierarchy = hier, IsSubtotal = subtotal, Specification = spec, Unit = unit,
+            ActualQuantity = 1, ActualUnitPrice = actualPrice, IsHierarchy = hier, IsSubtotal = subtotal, Specification = spec, Unit = unit,
         };
         _repo.Insert(n);
         return n;
