@@ -1,7 +1,4 @@
-using System.Collections;
-using System.Data;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Text;
 using EstimationHelper.Data;
 using EstimationHelper.Models;

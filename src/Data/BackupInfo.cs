@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using EstimationHelper.Data;
-using Microsoft.Data.Sqlite;
-
 namespace EstimationHelper.Data;
 
 /// <summary>バックアップファイルの中身の概要。</summary>
